@@ -38,7 +38,7 @@ namespace TCPModbus
             InitializeComponent();
 
             tcpModbus = new TCPModbus();
-            // The IP address box binds to this object.
+            // The IP address, unit address and port boxes bind to this object.
             this.DataContext = tcpModbus;
 
             TVItem root = new TVItem();
