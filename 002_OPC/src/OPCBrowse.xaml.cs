@@ -84,7 +84,7 @@ namespace OPC
         {
             this.Loading = true;
 
-            OPCRead.opcRead.ConnectAndBrowse();
+            OPCRead.opcRead.Connect();
 
             WPFTools.Controls.TVItem cs = new WPFTools.Controls.TVItem(OPCRead.opcRead.OPCServer, "",false);
             cs.isItem = false;

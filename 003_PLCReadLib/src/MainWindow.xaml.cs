@@ -1,7 +1,6 @@
 using libplctag;
 using libplctag.DataTypes;
-using PLCReadLib.Controls.LogixBrowse;
-using PLCReadLib.Controls.Micro8xxBrowse;
+using PLCReadLib.Controls;
 using S7.Net;
 using S7.Net.Types;
 using System;
@@ -143,13 +142,13 @@ namespace PLCReadLib
 
         private void btnBrowseMicro8xx_Click(object sender, RoutedEventArgs e)
         {
-            micro8xxBrowse Test = new micro8xxBrowse();
+            Micro8xxBrowse Test = Micro8xxBrowse.micro8xxBrowse;
             Test.Show();
         }
 
         private void btnBrowseLogix_Click(object sender, RoutedEventArgs e)
         {            
-            logixBrowse Test = new logixBrowse();
+            LogixBrowse Test = LogixBrowse.logixBrowse;
             Test.Show();
         }
 

@@ -1,9 +1,20 @@
 namespace PLCReadLib.Data
 {
+    public enum enumFormat
+    {
+        Null = 0,
+        Int = 1,
+        Dint = 2,
+        Real = 3,
+        Bool = 4,
+        Timer = 5,
+        BoolArray = 6
+    }
+
     public class Format
     {
         /// <summary>
-        /// Codes not listed fall back to Real, never to None, so Subscribe never rejects a result
+        /// Codes not listed fall back to Real, never to Null, so Subscribe never rejects a result
         /// from this method.
         /// </summary>
         public static enumFormat GetFormat(ushort Format)

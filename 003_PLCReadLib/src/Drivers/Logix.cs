@@ -254,8 +254,8 @@ namespace PLCReadLib.Drivers
                         {
                             TVItem SubChild = new TVItem();
                             SubChild.isItem = true;
-                            SubChild.Label = item.Label + "[" + i + "]";
-                            SubChild.PLCTag = item.PLCTag + "[" + i + "]";
+                            SubChild.Label = Child.Label + "[" + i + "]";
+                            SubChild.PLCTag = Child.PLCTag + "[" + i + "]";
                             SubChild.DataType = Value.Type;
 
                             Child.Items.Add(SubChild);
@@ -344,7 +344,7 @@ namespace PLCReadLib.Drivers
         {
             try
             {
-                if (Format == enumFormat.None)
+                if (Format == enumFormat.Null)
                 {
                     ErrorEvent?.Invoke(tag, "Logix Subscribe", "No format found");
                     return false;

@@ -118,7 +118,7 @@ namespace PLCReadLib.Drivers
         {
             try
             {
-                if (Format == enumFormat.None)
+                if (Format == enumFormat.Null)
                 {
                     ErrorEvent?.Invoke(tag, "S7 Subscribe", "No format found");
                     return;
