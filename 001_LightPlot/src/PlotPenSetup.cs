@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using WPFTools.Tools;
 
 namespace LightPlot
 {
@@ -102,7 +103,7 @@ namespace LightPlot
             {
                 // In Y-vs-X format the X pen supplies the horizontal axis and gets no row, even
                 // with isShowAll.
-                if (PlotTabItem.PlotFormat == enumPlotFormat.YvsX && isXPen)
+                if (PlotTabItem.PlotFormat == enumPlotFormat.XY && isXPen)
                 {
                     return false;
                 }
@@ -128,7 +129,7 @@ namespace LightPlot
             {
                 // The X pen's visibility is fixed in Y-vs-X format. isXPen forces it to true
                 // through the backing field.
-                if (PlotTabItem.PlotFormat == enumPlotFormat.YvsX && isXPen)
+                if (PlotTabItem.PlotFormat == enumPlotFormat.XY && isXPen)
                 {
                     return;
                 }
@@ -143,7 +144,7 @@ namespace LightPlot
                     PropertyChanged(this, new PropertyChangedEventArgs("isShowRow"));
                 }
                 // Only the series of the current format change here. SetVals syncs both sets.
-                if (PlotTabItem.PlotFormat == enumPlotFormat.YvsX)
+                if (PlotTabItem.PlotFormat == enumPlotFormat.XY)
                 {
                     Pen.XYPointLineSeries.Visible = value;
                     Pen.XYZoomPointLineSeries.Visible = value;
@@ -226,7 +227,7 @@ namespace LightPlot
                         ps._isSelected = false;
                     }
 
-                    if (PlotTabItem.PlotFormat == enumPlotFormat.YvsX)
+                    if (PlotTabItem.PlotFormat == enumPlotFormat.XY)
                     {
                         // RunWorkerAsync throws while the worker is busy, so a running highlight
                         // is left to finish.
@@ -326,6 +327,7 @@ namespace LightPlot
             // Subscribes only once, so calling Init again does not stack click handlers.
             if (!Loaded)
             {
+                Pen.PropertyChanged += Pen_PropertyChanged;
                 Pen.PointLineSeries.MouseClick += PointLineSeries_MouseClick;
                 Pen.XYPointLineSeries.MouseClick += XYPointLineSeries_MouseClick;
                 Loaded = true;

@@ -22,6 +22,8 @@ namespace LightPlot
         /// Assigning a pen moves both event subscriptions to it. Setting null only clears the
         /// title, so the labels keep the last range.
         /// </summary>
+        /// <summary>The axis whose range the labels show.</summary>
+        protected virtual AxisY Axis { get { return Pen.AxisY; } }
         public PlotPen Pen { get { return _Pen; }
             set
                 {
@@ -183,15 +185,15 @@ namespace LightPlot
             UpdateLabels();
             }
         /// <summary>
-        /// Needs Pen to be set. The labels split the range into ten steps: Minimum 0 and Maximum 50
+        /// Needs Pen to be set (the XY axis needs none). The labels split the range into ten steps: Minimum 0 and Maximum 50
         /// give 0, 5, ..., 50, all formatted from the span.
         /// </summary>
         public void UpdateLabels()
             {
             for (int i = 0; i < 11; i++)
                 {
-                double val = Pen.AxisY.Minimum + (Pen.AxisY.Maximum - Pen.AxisY.Minimum) * i / 10;
-                string text = val.ToString(NumFormatConverter.Format(Pen.AxisY.Maximum - Pen.AxisY.Minimum));
+                double val = Axis.Minimum + (Axis.Maximum - Axis.Minimum) * i / 10;
+                string text = val.ToString(NumFormatConverter.Format(Axis.Maximum - Axis.Minimum));
                 if (Labels[i].Text != text)
                     Labels[i].Text = text;
                 }

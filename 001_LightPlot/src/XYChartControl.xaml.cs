@@ -5,6 +5,7 @@ using Arction.Wpf.Charting.Views;
 using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
+using System.Collections.ObjectModel;
 using System;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
@@ -15,13 +16,13 @@ using Arction.Wpf.Charting.Titles;
 
 namespace LightPlot
 {
-  public sealed partial class XYChart : UserControl, INotifyPropertyChanged
+  public sealed partial class XYChartControl : UserControl, INotifyPropertyChanged
   {
     /// <summary>
     /// Clearing the flag drops the zoom stack and restores the revert ranges of X and every Y axis
-    /// in one update. Setting it to true only records the state.
+    /// in one update. The zoom chart, with the full ranges, shows while it is set.
     /// </summary>
-    public bool isZoomed { get { return _isZoomed; } set { _isZoomed = value; if (!value) { Chart.BeginUpdate(); Chart.ViewXY.ClearZoomStack(); XAxis.SetRange(XAxis.RangeRevertMinimum, XAxis.RangeRevertMaximum); foreach (var axisY in Chart.ViewXY.YAxes) axisY.SetRange(axisY.RangeRevertMinimum, axisY.RangeRevertMaximum); Chart.EndUpdate(); } } }
+    public bool isZoomed { get { return _isZoomed; } set { _isZoomed = value; ZoomChart.Visibility = value ? Visibility.Visible : Visibility.Collapsed; if (!value) { Chart.BeginUpdate(); Chart.ViewXY.ClearZoomStack(); XAxis.SetRange(XAxis.RangeRevertMinimum, XAxis.RangeRevertMaximum); foreach (var axisY in Chart.ViewXY.YAxes) axisY.SetRange(axisY.RangeRevertMinimum, axisY.RangeRevertMaximum); Chart.EndUpdate(); } } }
     private bool _isZoomed = false;
 
     public AxisX XAxis { get { return Chart.ViewXY.XAxes[0]; } }
@@ -43,7 +44,7 @@ namespace LightPlot
     public FontObject FontObject { get { return _FontObject; } set { _FontObject = value; value.SetFont(YAxisPlot); value.SetFont(XAxisPlot); vbValue.FontSize = value.FontSize; } }
     private FontObject _FontObject = new FontObject(new TextBlock());
 
-    public XYChart()
+    private XYChartControl()
     {
       #region " Setup "
 
@@ -106,6 +107,12 @@ namespace LightPlot
 
       Chart.EndUpdate();
 
+      ZoomChart.ViewXY.AxisLayout.AutoAdjustMargins = false;
+      ZoomChart.ViewXY.Margins = new Thickness(0);
+      ZoomChart.ViewXY.LegendBoxes.Clear();
+      ZoomChart.ViewXY.XAxes[0].Visible = false;
+      ZoomChart.ViewXY.YAxes[0].Visible = false;
+
       Grid.SetColumn(Chart, 1);
       Grid.SetRow(Chart, 1);
       grdPlot.Children.Add(Chart);
@@ -128,6 +135,7 @@ namespace LightPlot
       else if (e.PropertyName == "PlotColor")
       {
         Chart.ViewXY.GraphBackground.Color = ColorSet.colorSet.PlotColor;
+        ZoomChart.ViewXY.GraphBackground.Color = ColorSet.colorSet.PlotColor;
       }
     }
 
@@ -366,5 +374,89 @@ namespace LightPlot
     {
       isZoomed = false;
     }
+
+    public static XYChartControl chartControl { get; } = new XYChartControl();
+
+    private ObservableCollection<PlotPenSetup> _Pens;
+    /// <summary>The pens of the shown plot tab; their XY lines are put on both charts.</summary>
+    public ObservableCollection<PlotPenSetup> Pens
+    {
+      get { return _Pens; }
+      set
+      {
+        if (_Pens != null) foreach (PlotPenSetup ps in _Pens) RemovePen(ps);
+        _Pens = value;
+        dgPenPlot.ItemsSource = value;
+        if (value == null) return;
+        foreach (PlotPenSetup ps in value)
+        {
+          Chart.ViewXY.FreeformPointLineSeries.Add(ps.Pen.XYPointLineSeries);
+          ZoomChart.ViewXY.FreeformPointLineSeries.Add(ps.Pen.XYZoomPointLineSeries);
+        }
+        PlotPenSetup selected = value.FirstOrDefault(t => t.isSelected && !t.isXPen) ?? value.FirstOrDefault(t => t.isVisible && !t.isXPen);
+        if (selected != null) SelectPen(selected);
+      }
+    }
+
+    public void RemovePen(PlotPenSetup Pen)
+    {
+      Chart.ViewXY.FreeformPointLineSeries.Remove(Pen.Pen.XYPointLineSeries);
+      ZoomChart.ViewXY.FreeformPointLineSeries.Remove(Pen.Pen.XYZoomPointLineSeries);
+      if (YAxisPlot.Pen == Pen.Pen) YAxisPlot.Pen = null;
+    }
+
+    private PlotPen SelectedPen;
+
+    /// <summary>The Y axis shows the selected pen and takes its scale.</summary>
+    public void SelectPen(PlotPenSetup Pen)
+    {
+      if (SelectedPen != null) SelectedPen.PropertyChanged -= SelectedPen_PropertyChanged;
+      SelectedPen = Pen.Pen;
+      SelectedPen.PropertyChanged += SelectedPen_PropertyChanged;
+      YAxisPlot.Pen = Pen.Pen;
+      dgPenPlot.Select(Pen);
+      SetYRange();
+    }
+
+    private void SelectedPen_PropertyChanged(object sender, PropertyChangedEventArgs e)
+    {
+      if (e.PropertyName == "Max" || e.PropertyName == "Min") SetYRange();
+    }
+
+    private void SetYRange()
+    {
+      foreach (AxisY axisY in new[] { YAxis, ZoomChart.ViewXY.YAxes[0] })
+      {
+        axisY.RangeRevertMinimum = SelectedPen.Min;
+        axisY.RangeRevertMaximum = SelectedPen.Max;
+        axisY.SetRange(SelectedPen.Min, SelectedPen.Max);
+      }
+    }
+
+    public void Clear()
+    {
+      Pens = null;
+      isZoomed = false;
+      ClearLabels();
+    }
+
+    public void BeginUpdate()
+    {
+      Chart.BeginUpdate();
+      ZoomChart.BeginUpdate();
+    }
+
+    public void EndUpdate()
+    {
+      Chart.EndUpdate();
+      ZoomChart.EndUpdate();
+    }
+
+    public bool ShowGroup { set { dgPenPlot.ShowGroup = value; } }
+
+    public bool ShowSample { set { spSample.Visibility = value ? Visibility.Visible : Visibility.Collapsed; } }
+
+    /// <summary>Shows each pen's last value while sampling.</summary>
+    public bool ShowValue { set { dgPenPlot.ShowValues(value, false); } }
   }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -8,55 +9,69 @@ using System.Windows.Shapes;
 namespace LightPlot
     {
     /// <summary>
-    /// Interaction logic for XYCursorSelect.xaml
+    /// Interaction logic for CursorSelect.xaml
     /// </summary>
-    public partial class XYCursorSelect : UserControl
+    public partial class CursorSelect : UserControl, INotifyPropertyChanged
         {
         public delegate void SelectionEventHandler(enumCursorMode Mode);
         public event SelectionEventHandler SelectionEvent;
         public event EventHandler ResetEvent;
+        public event PropertyChangedEventHandler PropertyChanged;
         /// <summary>
-        /// Cursors has no button here; the toolbar selects only the three zoom modes.
+        /// Point shows the red cursor, Cursors the red and the blue; the other modes zoom.
         /// </summary>
-        public enum enumCursorMode { Horizontal, Vertical, Rectangle, Cursors };
-        public CursorVal CursorVal;
-        public dgPlotPens dgPenPlot;
+        public enum enumCursorMode { Horizontal, Vertical, Rectangle, Cursors, Point };
+        private enumCursorMode _CursorMode;
         /// <summary>
         /// Defaults to Horizontal, the first member, which matches pHor starting red in the XAML.
+        /// Exactly one of the five paths is red, marking the active mode.
         /// </summary>
-        public enumCursorMode CursorMode;
-        public XYCursorSelect()
+        public enumCursorMode CursorMode
+            {
+            get { return _CursorMode; }
+            set
+                {
+                _CursorMode = value;
+                pHor.Stroke = value == enumCursorMode.Horizontal ? Brushes.Red : Brushes.Black;
+                pRect.Stroke = value == enumCursorMode.Rectangle ? Brushes.Red : Brushes.Black;
+                pVert.Stroke = value == enumCursorMode.Vertical ? Brushes.Red : Brushes.Black;
+                pCursors.Stroke = value == enumCursorMode.Cursors ? Brushes.Red : Brushes.Black;
+                pPoint.Stroke = value == enumCursorMode.Point ? Brushes.Red : Brushes.Black;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("CursorMode"));
+                }
+            }
+        public CursorSelect()
             {
             InitializeComponent();
-            CursorVal = new CursorVal();
+            }
+
+        private void Point_Click(object sender, RoutedEventArgs e)
+            {
+            CursorMode = enumCursorMode.Point;
+            SelectionEvent?.Invoke(CursorMode);
+            }
+
+        private void Cursors_Click(object sender, RoutedEventArgs e)
+            {
+            CursorMode = enumCursorMode.Cursors;
+            SelectionEvent?.Invoke(CursorMode);
             }
 
         private void ZoomHor_Click(object sender, RoutedEventArgs e)
             {
-            // Exactly one of the three paths is red, marking the active mode; the other handlers
-            // follow the same pattern.
             CursorMode = enumCursorMode.Horizontal;
-            pHor.Stroke = Brushes.Red;
-            pRect.Stroke = Brushes.Black;
-            pVert.Stroke = Brushes.Black;
             SelectionEvent?.Invoke(CursorMode);
             }
 
         private void ZoomRect_Click(object sender, RoutedEventArgs e)
             {
             CursorMode = enumCursorMode.Rectangle;
-            pHor.Stroke = Brushes.Black;
-            pRect.Stroke = Brushes.Red;
-            pVert.Stroke = Brushes.Black;
             SelectionEvent?.Invoke(CursorMode);
             }
 
         private void ZoomVert_Click(object sender, RoutedEventArgs e)
             {
             CursorMode = enumCursorMode.Vertical;
-            pHor.Stroke = Brushes.Black;
-            pRect.Stroke = Brushes.Black;
-            pVert.Stroke = Brushes.Red;
             SelectionEvent?.Invoke(CursorMode);
             }
         public void Reset()
