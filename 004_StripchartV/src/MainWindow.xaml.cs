@@ -872,11 +872,11 @@ namespace StripchartV
 				{
 					return;
 				}
-				if (resultItems[k].Result == ResultItem.enumResult.Failed)
+				if (resultItems[k].Result == ResultItem.enumResult.Fail)
 				{
 					item.Active = false;
 				}
-				else if (resultItems[k].Result == ResultItem.enumResult.Corrected)
+				else if (resultItems[k].Result == ResultItem.enumResult.Near)
 				{
 					item.Tag = resultItems[k].NewTag;
 				}
@@ -915,11 +915,11 @@ namespace StripchartV
 				{
 					return;
 				}
-				if (resultItems[k].Result == PLCReadLib.Controls.ResultItem.enumResult.Failed)
+				if (resultItems[k].Result == PLCReadLib.Controls.ResultItem.enumResult.Fail)
 				{
 					item.Active = false;
 				}
-				else if (resultItems[k].Result == PLCReadLib.Controls.ResultItem.enumResult.Corrected)
+				else if (resultItems[k].Result == PLCReadLib.Controls.ResultItem.enumResult.Near)
 				{
 					item.Tag = resultItems[k].NewTag;
 				}
@@ -1439,7 +1439,7 @@ namespace StripchartV
 								// A Logix pen with no format borrows the browse window's
 								// connection to look the format up. It points that connection at
 								// the pen's IP and route first.
-								if (stripPen.Format == enumFormat.None)
+								if (stripPen.Format == enumFormat.Null)
 								{
 									PLCReadLib.Controls.LogixBrowse.logixBrowse.Logix.IPAddress = stripPen.IPAddress;
 									PLCReadLib.Controls.LogixBrowse.logixBrowse.Logix.RoutePath = stripPen.RoutePath;
@@ -3400,7 +3400,7 @@ namespace StripchartV
 		void TriggerCheck()
 		{
 			bool isTriggered = true;
-			foreach (StripPen stripPen in clsSetup.Setup.ActivePens.Where(t => t.Trigger != enumTrigger.Disabled))
+			foreach (StripPen stripPen in clsSetup.Setup.ActivePens.Where(t => t.Trigger != enumTrigger.None))
 			{
 				isTriggered &= stripPen.isTriggered;
 			}

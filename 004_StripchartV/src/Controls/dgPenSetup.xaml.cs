@@ -9,7 +9,7 @@ using StripchartV.Data;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using LightPlot;
-using PLCReadLib.Controls.LogixBrowse;
+using static PLCReadLib.Controls.LogixBrowse;
 using System.Windows;
 using System.Windows.Media;
 using PLCReadLib.Data;

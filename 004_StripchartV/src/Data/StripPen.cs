@@ -111,10 +111,10 @@ namespace StripchartV.Data
 					if (IPAddress == "192.168.1.3") { IPAddress = RegistryTools.GetFavIP("TCPModbus"); }
 
 					// The cast arithmetic relies on the order of the enum: Modbus DataType values
-					// map to ModbusType by subtracting 3, and those above 4 are forced to Int16.
+					// map to ModbusType by subtracting 3, and those above 4 are forced to Decimal.
 					if ((int)DataType > 4)
 					{
-						ModFormat = enumModFormat.Int16;
+						ModFormat = enumModFormat.Decimal;
 					}
 					modbusItem.ModbusType = (enumModbusType)((int)DataType - 3);
 				}
@@ -525,7 +525,7 @@ namespace StripchartV.Data
 			TriggerValue = 0;
 			XMax = 0;
 			isTriggered = false;
-			ModFormat = enumModFormat.Int16;
+			ModFormat = enumModFormat.Decimal;
 		}
 
 		/// <summary>

@@ -1,7 +1,7 @@
 using Arction.Wpf.Charting;
 using System.Windows;
 
-namespace LightPlot
+namespace StripchartV
 {
     /// <summary>
     /// Interaction logic for App.xaml
