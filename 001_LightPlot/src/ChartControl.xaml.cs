@@ -20,7 +20,7 @@ namespace LightPlot
     /// selected pen's axis drawn at the left. CursorSelect sets what a left drag does: zoom
     /// horizontally, vertically or both (a drag to the left or upward undoes the zoom), or move the
     /// red or blue cursor, whose values the pens take. While zoomed the zoom chart below shows the
-    /// full range, and a middle drag pans.
+    /// full range.
     /// </summary>
     public sealed partial class ChartControl : UserControl
     {
@@ -33,8 +33,7 @@ namespace LightPlot
         private LineSeriesCursor BlueCursor { get { return Chart.ViewXY.LineSeriesCursors[1]; } }
 
         private Point LastPt;
-        private double LastX1, LastX2;
-        private bool isZooming, isPanning;
+        private bool isZooming;
         private LineSeriesCursor DragCursor;
 
         private ChartControl()
@@ -88,6 +87,7 @@ namespace LightPlot
                 }
                 PlotPenSetup selected = value.FirstOrDefault(t => t.isSelected) ?? value.FirstOrDefault(t => t.isVisible);
                 if (selected != null) SelectPen(selected);
+                if (RedCursor.Visible) UpdateCursorValues();
             }
         }
 
@@ -211,20 +211,10 @@ namespace LightPlot
 
         private void Chart_MouseDown(object sender, MouseButtonEventArgs e)
         {
+            if (e.LeftButton != MouseButtonState.Pressed) return;
             LastPt = e.GetPosition(Chart);
             var mode = CursorSelect.CursorMode;
-            if (e.MiddleButton == MouseButtonState.Pressed && isZoomed)
-            {
-                isPanning = true;
-                LastX1 = XAxis.Minimum;
-                LastX2 = XAxis.Maximum;
-                Mouse.OverrideCursor = Cursors.ScrollAll;
-            }
-            else if (e.LeftButton != MouseButtonState.Pressed)
-            {
-                return;
-            }
-            else if (mode == Mode.Point || mode == Mode.Cursors)
+            if (mode == Mode.Point || mode == Mode.Cursors)
             {
                 // The nearer cursor follows the mouse; in Point mode only the red one is shown.
                 XAxis.CoordToValue((int)LastPt.X, out double x, false, true);
@@ -266,13 +256,6 @@ namespace LightPlot
             {
                 SetZoomRect(pt);
             }
-            else if (isPanning)
-            {
-                // The shift is measured from the press and kept inside the full range.
-                double d = (pt.X - LastPt.X) / Chart.ActualWidth * (LastX2 - LastX1);
-                d = Math.Max(LastX2 - XAxis.RangeRevertMaximum, Math.Min(LastX1 - XAxis.RangeRevertMinimum, d));
-                XAxis.SetRange(LastX1 - d, LastX2 - d);
-            }
         }
 
         private void Chart_MouseUp(object sender, MouseButtonEventArgs e)
@@ -288,10 +271,8 @@ namespace LightPlot
                 else if (rZoom.Width > 5 && rZoom.Height > 5)
                     Zoom(mode);
             }
-            isPanning = false;
             DragCursor = null;
             Chart.ReleaseMouseCapture();
-            Mouse.OverrideCursor = null;
         }
 
         /// <summary>Zooms X and/or every pen's Y axis to the rectangle.</summary>

@@ -21,6 +21,7 @@ namespace LightPlot
         /// Point shows the red cursor, Cursors the red and the blue; the other modes zoom.
         /// </summary>
         public enum enumCursorMode { Horizontal, Vertical, Rectangle, Cursors, Point };
+        public dgPlotPens dgPenPlot;
         private enumCursorMode _CursorMode;
         /// <summary>
         /// Defaults to Horizontal, the first member, which matches pHor starting red in the XAML.

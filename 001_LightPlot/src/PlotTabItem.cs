@@ -143,6 +143,7 @@ namespace LightPlot
                 if (value == null) return;
                 _XPen = value;
                 foreach (PlotPenSetup ps in PlotPens) ps.isXPen = ps == value;
+                if (isShown) PlotXY();
                 NotifyPropertyChanged("XPen");
             }
         }

@@ -22,8 +22,6 @@ namespace LightPlot
         /// Assigning a pen moves both event subscriptions to it. Setting null only clears the
         /// title, so the labels keep the last range.
         /// </summary>
-        /// <summary>The axis whose range the labels show.</summary>
-        protected virtual AxisY Axis { get { return Pen.AxisY; } }
         public PlotPen Pen { get { return _Pen; }
             set
                 {
@@ -50,6 +48,8 @@ namespace LightPlot
 
 
                 }}
+        /// <summary>The axis whose range the labels show.</summary>
+        protected virtual AxisY Axis { get { return Pen.AxisY; } }
         /// <summary>
         /// Tics[i] and Labels[i] belong to tick i of 0..10. GridLines[i - 1] belongs to ticks 1..9,
         /// so no grid line lies on the top or bottom tick.

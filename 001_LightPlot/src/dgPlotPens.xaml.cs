@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
-using WPFTools.Tools;
 
 namespace LightPlot
 {
@@ -47,17 +45,6 @@ namespace LightPlot
             if (Pen == null) return;
             if (!Pen.isVisible) Pen.SelectNextPen();
             else Pen.isSelected = true;
-        }
-
-        private void GridLine_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
-        {
-            PlotPenSetup Pen = (sender as FrameworkElement).DataContext as PlotPenSetup;
-            if (Pen == null) return;
-            LinePicker.linePicker.Init(Pen.Pen);
-            Point p = PointToScreen(e.GetPosition(this));
-            LinePicker.linePicker.Left = (p.X + 20) / Misc.Wfct;
-            LinePicker.linePicker.Top = (p.Y - 40) / Misc.Hfct;
-            LinePicker.linePicker.Show();
         }
 
         private void btnAuto_Click(object sender, RoutedEventArgs e)

@@ -244,7 +244,7 @@ namespace OPC
                     var sel = selitem.Items.Where(t => t.isItem);
                     foreach (WPFTools.Controls.TVItem item in sel)
                     {
-                        Taglist += "OPC,," + item.PLCTag + " ,,x,";
+                        Taglist += "OPC,," + item.PLCTag + ",,x,";
                     }
                 }
             }

@@ -586,8 +586,6 @@ namespace StripchartV
 			LogSummary.ClearFiles();
 			LogSummary.Hide();
 
-			LogInterval = 24;
-
 			// Assigns the property to itself to run the setter again. That brings the trigger
 			// columns and countdown in line with the value just loaded or reset.
 			isUseTrigger = isUseTrigger;
@@ -2098,13 +2096,13 @@ namespace StripchartV
 				}
 				else if (e.PropertyName == "Left")
 				{
-					ConfiguringTab = true;
 					PlotTabItem plotTab = sender as PlotTabItem;
 					int newIndex = clsSetup.Setup.Plots.IndexOf(plotTab);
 					if (newIndex == 0)
 					{
 						return;
 					}
+					ConfiguringTab = true;
 					clsSetup.Setup.Plots.Remove(plotTab);
 					tabMain.Items.Remove(plotTab);
 					clsSetup.Setup.Plots.Insert(newIndex - 1, plotTab);
@@ -2116,13 +2114,13 @@ namespace StripchartV
 				}
 				else if (e.PropertyName == "Right")
 				{
-					ConfiguringTab = true;
 					PlotTabItem plotTab = sender as PlotTabItem;
 					int newIndex = clsSetup.Setup.Plots.IndexOf(plotTab);
 					if (newIndex == clsSetup.Setup.Plots.Count - 1)
 					{
 						return;
 					}
+					ConfiguringTab = true;
 					clsSetup.Setup.Plots.Remove(plotTab);
 					tabMain.Items.Remove(plotTab);
 					clsSetup.Setup.Plots.Insert(newIndex + 1, plotTab);

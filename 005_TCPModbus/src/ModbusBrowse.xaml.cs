@@ -38,7 +38,7 @@ namespace TCPModbus
             InitializeComponent();
 
             tcpModbus = new TCPModbus();
-            // The IP address, unit address and port boxes bind to this object.
+            // The IP address, unit address, port and status boxes bind to this object.
             this.DataContext = tcpModbus;
 
             TVItem root = new TVItem();
@@ -172,9 +172,9 @@ namespace TCPModbus
                 else if (item.ItemID == "Input Registers") { slc = "MODIR"; }
                 else if (item.ItemID == "Holding Registers") { slc = "MODHR"; }
 
-                // Each selected item adds a "code,number,IP" triple; with two items selected the
-                // text is "MODC,5,IP,MODHR,7,IP" once the final comma is trimmed.
-                strDrag = strDrag + slc + "," + item.PLCTag + "," + tcpModbus.ModbusIPAddress + ",";
+                // Each selected item adds the grid's five-field record "code,,number,IP,"; with two
+                // items selected the text is "MODC,,5,IP,,MODHR,,7,IP" once the end commas are trimmed.
+                strDrag = strDrag + slc + ",," + item.PLCTag + "," + tcpModbus.ModbusIPAddress + ",,";
             }
 
             DragDrop.DoDragDrop(tvBrowse, strDrag.TrimEnd(','), DragDropEffects.All);

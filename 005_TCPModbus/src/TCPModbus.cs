@@ -78,12 +78,14 @@ namespace TCPModbus
             TcpClient tcpClient = new TcpClient { ReceiveTimeout = 1000, SendTimeout = 1000 };
             tcpClient.Connect(ModbusIPAddress, ModbusPort);
             client = tcpClient;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Connected)));
         }
 
         public void Disconnect()
         {
             client?.Close();
             client = null;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Connected)));
         }
 
         /// <summary>

@@ -54,9 +54,8 @@ namespace Arction.Wpf.Charting
 
 	public class LightningChart : Control
 	{
-		static string deploymentKey;
 		/// <summary>Only takes the key: the stand-in has no licence of its own.</summary>
-		public static void SetDeploymentKey(string key) { deploymentKey = key; }
+		public static void SetDeploymentKey(string key) { }
 
 		public Views.ViewXY.ViewXY ViewXY { get; }
 		public ChartTitle Title { get; } = new ChartTitle();

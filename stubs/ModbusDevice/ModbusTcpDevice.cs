@@ -20,10 +20,10 @@ namespace ModbusDevice
         public readonly int Port;
         readonly TcpListener listener;
 
-        /// <summary>Listens on the given port, or on a free one for 0 (see Port).</summary>
-        public ModbusTcpDevice(int port = 0)
+        /// <summary>Listens on a free loopback port (see Port).</summary>
+        public ModbusTcpDevice()
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
+            listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             Task.Run(Accept);

@@ -1,7 +1,7 @@
 // Stands in for an OPC DA server itself (the device side of the OPCDA.NET stand-in): an in-memory
 // address space of branches and leaf items, registered by server name on this machine. A try or a
-// test adds a server, its branches, items and values here; OpcServer and its groups browse, read
-// and write it.
+// test adds a server and its items' values here (an item's dotted path makes its branches);
+// OpcServer and its groups browse, read and write it.
 using OPCDA;
 using System;
 using System.Collections.Generic;
@@ -22,7 +22,6 @@ namespace OPCDA.NET
 
         static readonly Dictionary<string, InMemoryServer> servers = new Dictionary<string, InMemoryServer>();
         internal readonly Node Root = new Node();
-        internal readonly List<OpcServer> Clients = new List<OpcServer>();
         readonly Dictionary<string, Node> items = new Dictionary<string, Node>();
 
         /// <summary>
@@ -49,17 +48,6 @@ namespace OPCDA.NET
             lock (servers)
             {
                 return servers.Keys.ToArray();
-            }
-        }
-
-        /// <summary>
-        /// Adds the branches of a dot-separated path, such as "Area1.Line2", that are not there yet.
-        /// </summary>
-        public void AddBranch(string path)
-        {
-            lock (this)
-            {
-                Branch(path.Split('.'));
             }
         }
 
@@ -95,30 +83,6 @@ namespace OPCDA.NET
                 n.Value = value;
                 n.TimeStamp = DateTime.UtcNow.ToFileTimeUtc();
                 n.Changes++;
-            }
-        }
-
-        public object GetValue(string itemID)
-        {
-            lock (this)
-            {
-                return items.TryGetValue(itemID, out Node n) ? n.Value : null;
-            }
-        }
-
-        /// <summary>
-        /// Asks every connected client to let go, as a server does before it stops.
-        /// </summary>
-        public void Shutdown(string reason)
-        {
-            OpcServer[] clients;
-            lock (this)
-            {
-                clients = Clients.ToArray();
-            }
-            foreach (OpcServer c in clients)
-            {
-                c.OnShutdown(reason);
             }
         }
 

@@ -68,6 +68,7 @@ namespace OPCDA.NET
         internal InMemoryServer Sim;
         InMemoryServer.Node position;
 
+        // The in-memory server never stops, so it never asks its clients to let go.
         public event ShutdownRequestEventHandler ShutdownRequested;
 
         public bool isConnectedDA => Sim != null;
@@ -84,32 +85,14 @@ namespace OPCDA.NET
             {
                 return HRESULTS.REGDB_E_CLASSNOTREG;
             }
-            Disconnect();
-            lock (s)
-            {
-                s.Clients.Add(this);
-                position = s.Root;
-            }
+            position = s.Root;
             Sim = s;
             return 0;
         }
 
         public void Disconnect()
         {
-            InMemoryServer s = Sim;
-            if (s != null)
-            {
-                lock (s)
-                {
-                    s.Clients.Remove(this);
-                }
-            }
             Sim = null;
-        }
-
-        internal void OnShutdown(string reason)
-        {
-            ShutdownRequested?.Invoke(this, new ShutdownRequestEventArgs { shutdownReason = reason });
         }
 
         /// <summary>

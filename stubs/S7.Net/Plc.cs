@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace S7.Net
 {
-    public enum CpuType { S7200 = 0, S7300 = 10, S7400 = 20, S71200 = 30, S71500 = 40 }
+    public enum CpuType { S71200 }
 
     public class Plc
     {
@@ -31,6 +31,6 @@ namespace S7.Net
     public static class Conversion
     {
         /// <summary>The 32 bits of a double word taken as an IEEE float.</summary>
-        public static float ConvertToFloat(this uint input) => BitConverter.ToSingle(BitConverter.GetBytes(input), 0);
+        public static float ConvertToFloat(uint input) => BitConverter.ToSingle(BitConverter.GetBytes(input), 0);
     }
 }

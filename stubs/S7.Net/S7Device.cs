@@ -21,8 +21,6 @@ namespace S7.Net
             }
         }
 
-        public static void Remove(string ip) { lock (devices) devices.Remove(ip); }
-
         internal static S7Device Find(string ip) { lock (devices) return ip != null && devices.TryGetValue(ip, out S7Device d) ? d : null; }
 
         readonly Dictionary<string, byte[]> areas = new Dictionary<string, byte[]>();

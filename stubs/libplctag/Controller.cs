@@ -21,8 +21,6 @@ namespace libplctag
             }
         }
 
-        public static void Remove(string gateway) { lock (controllers) controllers.Remove(gateway); }
-
         internal static Controller Find(string gateway) { lock (controllers) return gateway != null && controllers.TryGetValue(gateway, out Controller c) ? c : null; }
 
         readonly Dictionary<string, TagInfo> infos = new Dictionary<string, TagInfo>();

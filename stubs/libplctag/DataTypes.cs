@@ -25,7 +25,6 @@ namespace libplctag.DataTypes
 
     public class UdtInfo
     {
-        public string Name { get; set; }
         public UdtFieldInfo[] Fields { get; set; } = new UdtFieldInfo[0];
     }
 }

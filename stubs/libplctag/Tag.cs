@@ -38,9 +38,7 @@ namespace libplctag
 
         public async Task ReadAsync() => Read();
 
-        public void Write() => Device().Write(Name, Value);
-
-        public async Task WriteAsync() => Write();
+        public async Task WriteAsync() => Device().Write(Name, Value);
 
         public void Dispose() { }
     }

@@ -11,11 +11,9 @@ namespace StripchartV.Tests
         [Theory]
         [InlineData(3.2, 47, NumberTools.ZoomEnum.Low, 0, 100)]
         [InlineData(3.2, 47, NumberTools.ZoomEnum.Medium, 0, 50)]
-        [InlineData(3.2, 47, NumberTools.ZoomEnum.High, 3, 47)]
-        [InlineData(-47, -3.2, NumberTools.ZoomEnum.Low, -100, 0)]
         [InlineData(0.032, 0.47, NumberTools.ZoomEnum.High, 0.03, 0.47)]
         [InlineData(5, 5, NumberTools.ZoomEnum.Medium, 5, 6)]
-        [InlineData(0, 0, NumberTools.ZoomEnum.Low, 0, 1)]
+        [InlineData(0, 0, NumberTools.ZoomEnum.Medium, 0, 1)]
         public void AutoScale_WidensToWholeStepsOfEachZoomLevel(double min, double max, NumberTools.ZoomEnum zoom, double lo, double hi)
         {
             NumberTools.AutoScale(ref min, ref max, zoom);

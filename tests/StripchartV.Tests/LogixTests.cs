@@ -11,7 +11,6 @@ public class LogixTests
 {
     static Logix Driver(string ip)
     {
-        Controller.Remove(ip);
         Controller c = Controller.At(ip);
         c.Add("Dint1", 0xC4, 42);
         c.Add("Real1", 0xCA, 2.5f);
