@@ -39,12 +39,15 @@ public class ModbusTests
                 Item(modbus, enumModbusType.HoldingRegister, 1, enumModFormat.Float),
                 // Word swap: registers a,b c,d give bytes c,d,a,b, taken low byte first.
                 Item(modbus, enumModbusType.HoldingRegister, 3, enumModFormat.Int32, enumModSwap.Word),
+                // No swap keeps a,b,c,d; Byte swaps within each word: b,a,d,c.
+                Item(modbus, enumModbusType.HoldingRegister, 3, enumModFormat.Int32, enumModSwap.None),
+                Item(modbus, enumModbusType.HoldingRegister, 3, enumModFormat.Int32, enumModSwap.Byte),
                 Item(modbus, enumModbusType.InputRegister, 5),
                 Item(modbus, enumModbusType.Coil, 7),
                 Item(modbus, enumModbusType.DiscreteInput, 2),
             };
             Assert.True(modbus.Read());
-            Assert.Equal(new double[] { 12.5, 0x02010403, -1234, 1, 1 }, System.Array.ConvertAll(items, t => t.Data));
+            Assert.Equal(new double[] { 12.5, 0x02010403, 0x04030201, 0x03040102, -1234, 1, 1 }, System.Array.ConvertAll(items, t => t.Data));
             Assert.DoesNotContain(items, t => t.Faulted);
         }
     }
