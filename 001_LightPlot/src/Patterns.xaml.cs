@@ -128,6 +128,7 @@ namespace LightPlot
                     foreach (PlotPenSetup Pen in Pens.Where(t => t.isVisiblePattern))
                     {
                         Pen.Min = _Min;
+                        Pen.Max = _Max;
                     }
                     // The labels are the same quarter steps as in the Min setter.
                     double diff = Max - Min;
