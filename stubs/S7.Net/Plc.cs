@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace S7.Net
 {
-    public enum CpuType { S71200 }
+    public enum CpuType { S71200 = 30 }
 
     public class Plc
     {

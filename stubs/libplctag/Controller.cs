@@ -43,6 +43,16 @@ namespace libplctag
             }
         }
 
+        /// <summary>Removes a tag, as a download of a changed program does.</summary>
+        public void Remove(string name)
+        {
+            lock (this)
+            {
+                infos.Remove(name);
+                values.Remove(name);
+            }
+        }
+
         internal object Read(string name)
         {
             lock (this)

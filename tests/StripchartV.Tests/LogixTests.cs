@@ -14,6 +14,10 @@ public class LogixTests
         Controller c = Controller.At(ip);
         c.Add("Dint1", 0xC4, 42);
         c.Add("Real1", 0xCA, 2.5f);
+        c.Add("Int1", 0xC3, (short)-7);
+        c.Add("Bool1", 0xC1, (sbyte)1);
+        c.Add("Program:Main", 0x68);
+        c.Add("Program:Main.Speed", 0xC4, 5);
         c.Add("Flags", 0x20D3, new int[] { 0, 0, 64 });
         c.Add("Arr", 0x20C4, new int[3]);
         c.Add("Motor", 0x8005);
@@ -33,13 +37,20 @@ public class LogixTests
 
         Assert.True(logix.Subscribe("Dint1", enumFormat.Dint));
         Assert.True(logix.Subscribe("Real1", enumFormat.Real));
+        Assert.True(logix.Subscribe("Int1", enumFormat.Int));
+        Assert.True(logix.Subscribe("Bool1", enumFormat.Bool));
         Assert.True(logix.Subscribe("Flags[70]", enumFormat.BoolArray));
         Assert.False(logix.Subscribe("Missing", enumFormat.Dint));
         logix.ReadAsync();
 
-        Assert.Equal(new Dictionary<string, double> { ["Dint1"] = 42, ["Real1"] = 2.5, ["Flags[70]"] = 1 }, values);
+        Assert.Equal(new Dictionary<string, double> { ["Dint1"] = 42, ["Real1"] = 2.5, ["Int1"] = -7, ["Bool1"] = 1, ["Flags[70]"] = 1 }, values);
         Assert.Equal(42, logix.ReadSync("Dint1"));
         Assert.Equal(new[] { "Missing Logix Subscribe" }, errors);
+
+        // A tag removed from the controller after it was subscribed fails on the next read.
+        Controller.At("127.0.0.11").Remove("Real1");
+        logix.ReadAsync();
+        Assert.Equal(new[] { "Missing Logix Subscribe", "Real1 Logix Read" }, errors);
         Assert.Equal("127.0.0.11", RegistryTools.GetFavIP("Logix"));
     }
 
@@ -58,16 +69,21 @@ public class LogixTests
     {
         Logix logix = Driver("127.0.0.13");
         logix.Browse(logix.TopItem);
-        Assert.Equal(new[] { "Arr False", "Dint1 True", "Flags False", "Motor False", "Real1 True" }, logix.TopItem.Items.Select(t => t.Label + " " + t.isItem));
+        Assert.Equal(new[] { "Arr False", "Bool1 True", "Dint1 True", "Flags False", "Int1 True", "Motor False", "Program:Main False", "Real1 True" }, logix.TopItem.Items.Select(t => t.Label + " " + t.isItem));
 
         var arr = logix.TopItem.Items[0];
         logix.Browse(arr);
         Assert.Equal(new[] { "Arr[0]", "Arr[1]", "Arr[2]" }, arr.Items.Select(t => t.PLCTag));
         Assert.All(arr.Items, t => Assert.Equal(0xC4, t.DataType));
 
-        var motor = logix.TopItem.Items[3];
+        var motor = logix.TopItem.Items[5];
         logix.Browse(motor);
         Assert.Equal(new[] { "Motor.Speed", "Motor.Temps" }, motor.Items.Select(t => t.PLCTag));
         Assert.Equal(new[] { "Motor.Temps[0]", "Motor.Temps[1]" }, motor.Items[1].Items.Select(t => t.PLCTag));
+
+        // Program-scope tags keep their program prefix, so they can be read by that path.
+        var program = logix.TopItem.Items[6];
+        logix.Browse(program);
+        Assert.Equal(new[] { "Program:Main.Speed" }, program.Items.Select(t => t.PLCTag));
     }
 }

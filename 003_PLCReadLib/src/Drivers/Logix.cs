@@ -41,11 +41,12 @@ namespace PLCReadLib.Drivers
                     if (System.Net.IPAddress.TryParse(value, out IPAddress newIPaddress))
                     {
                         _IPAddress = newIPaddress;
-                        // The favourite is stored only for these three PlcType values, so set
-                        // PlcType before the address if it should be remembered.
+                        // The favourite is stored per PlcType, so set PlcType before the address
+                        // if it should be remembered.
                         if (PlcType == PlcType.ControlLogix) RegistryTools.SetFavIP(IPAddress, "Logix");
                         if (PlcType == PlcType.Micro800) RegistryTools.SetFavIP(IPAddress, "Micro8xx");
                         if (PlcType == PlcType.Slc500) RegistryTools.SetFavIP(IPAddress, "SLC500");
+                        if (PlcType == PlcType.Plc5) RegistryTools.SetFavIP(IPAddress, "PLC5");
                         // The tree is cleared because any browse results came from the previous
                         // controller. This setter needs TopItem to exist.
                         TopItem.Label = newIPaddress.ToString();
