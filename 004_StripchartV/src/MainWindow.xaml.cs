@@ -505,6 +505,8 @@ namespace StripchartV
 					// Open st4
 					if (clsSetup.Setup.Open(fileStream) == false)
 					{
+						LightPlot.ChartControl.chartControl.EndUpdate();
+						LightPlot.XYChartControl.chartControl.EndUpdate();
 						New_Executed(this, new RoutedEventArgs());
 						return;
 					}
@@ -514,6 +516,8 @@ namespace StripchartV
 					// open StripchartV v3
 					if (clsSetup.Setup.OpenST3(fileStream) == false)
 					{
+						LightPlot.ChartControl.chartControl.EndUpdate();
+						LightPlot.XYChartControl.chartControl.EndUpdate();
 						New_Executed(this, new RoutedEventArgs());
 						return;
 					}
@@ -523,6 +527,8 @@ namespace StripchartV
 					// Open CSV
 					if (clsSetup.Setup.OpenCSV(fileStream) == false)
 					{
+						LightPlot.ChartControl.chartControl.EndUpdate();
+						LightPlot.XYChartControl.chartControl.EndUpdate();
                         New_Executed(null, null);
 						Mouse.OverrideCursor = null;
 						return;
@@ -533,6 +539,8 @@ namespace StripchartV
 					// Open TVD
 					if (clsSetup.Setup.OpenTVD(fileStream, Filename) == false)
 					{
+						LightPlot.ChartControl.chartControl.EndUpdate();
+						LightPlot.XYChartControl.chartControl.EndUpdate();
                         New_Executed(null, null);
 						Mouse.OverrideCursor = null;
 						return;
@@ -548,8 +556,8 @@ namespace StripchartV
 					// Open v4.3 elements
 					BinaryReader binaryReader = new BinaryReader(fileStream);
 					
-					isUseTrigger = binaryReader.ReadBoolean();
-					isUseLogging = binaryReader.ReadBoolean();
+					isUseTrigger = binaryReader.ReadBoolean() && ExtendedFeatures;
+					isUseLogging = binaryReader.ReadBoolean() && ExtendedFeatures;
 					LogInterval = binaryReader.ReadDouble();
 				}
 
@@ -557,6 +565,12 @@ namespace StripchartV
 
 				// Any "\Logs" segment is removed from the path stored as the last folder.
 				RegistryTools.SetPath(Filename.Replace("\\Logs", ""), "NorbeVex");
+
+				// A CSV is no .st4 file: the setup stays unsaved, so Save goes to Save As.
+				if (Filename.ToLower().EndsWith("csv"))
+				{
+					Filename = "null";
+				}
 
 				// When any pen has a group name longer than one character, the grid starts with
 				// all groups expanded.
@@ -567,6 +581,12 @@ namespace StripchartV
 			}
 			catch (Exception e)
 			{
+				// Clear's BeginUpdate calls stay open until Init: New_Executed balances only its own.
+				if (isOpening == true)
+				{
+					LightPlot.ChartControl.chartControl.EndUpdate();
+					LightPlot.XYChartControl.chartControl.EndUpdate();
+				}
                 New_Executed(null, null);
 				MessageBox.Show(e.Message, "Open Error");
 			}
@@ -598,8 +618,8 @@ namespace StripchartV
 				plotTab.PropertyChanged += PlotTabItem_PropertyChanged;
 			}
 
-			// Closes the BeginUpdate calls in Clear. Every Clear must be followed by Init to keep
-			// these paired.
+			// Closes the BeginUpdate calls in Clear. Every Clear must be followed by Init (or, where
+			// Open gives up, by these two EndUpdate calls) to keep these paired.
 			LightPlot.ChartControl.chartControl.EndUpdate();
 			LightPlot.XYChartControl.chartControl.EndUpdate();
 
@@ -3521,8 +3541,8 @@ namespace StripchartV
 		}
 
 		/// <summary>
-		/// Keeps only the visible range. StartTime moves forward by the axis minimum, so with a
-		/// visible range of 120 to 300 s it advances 120 s.
+		/// Keeps only the visible range. The points keep their X and StartTime stays, so samples
+		/// taken afterwards follow on.
 		/// </summary>
 		private void ChartControl_ClearOutside(object sender, EventArgs e)
 		{
@@ -3531,7 +3551,6 @@ namespace StripchartV
 				stripPen.ClearData(LightPlot.ChartControl.chartControl.XAxis.Minimum, LightPlot.ChartControl.chartControl.XAxis.Maximum);
 			}
 
-			clsSetup.Setup.StartTime = clsSetup.Setup.StartTime.AddSeconds(LightPlot.ChartControl.chartControl.XAxis.Minimum);
 			LightPlot.ChartControl.chartControl.XSpan.Max = LightPlot.ChartControl.chartControl.XAxis.Maximum;
 			LightPlot.ChartControl.chartControl.XSpan.Min = LightPlot.ChartControl.chartControl.XAxis.Minimum;
 			LightPlot.ChartControl.chartControl.CursorSelect.Reset();

@@ -122,10 +122,10 @@ namespace WPFTools.Tools
             Set(App, "Size", Size);
         }
 
-        /// <summary>Whether to warn before data is lost; on when none is stored.</summary>
+        /// <summary>Whether to warn before data is lost; on unless "False" is stored.</summary>
         public static bool GetNag(string App)
         {
-            return bool.Parse(Get(App, "Nag", "True"));
+            return Get(App, "Nag", "True") != "False";
         }
 
         public static void SetNag(bool Nag, string App)

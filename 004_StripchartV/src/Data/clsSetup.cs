@@ -15,7 +15,6 @@ using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
 using WPFTools.Controls;
@@ -60,32 +59,89 @@ namespace StripchartV
 		public List<TCPModbus.TCPModbus> tcpModbusItems;
 
 		DateTime _StartTime;
-		public DateTime StartTime { get => _StartTime; set => Set(ref _StartTime, value); }
+		public DateTime StartTime
+		{
+			get { return _StartTime; }
+			set
+			{
+				_StartTime = value;
+				NotifyPropertyChanged("StartTime");
+			}
+		}
 		int _ScanRate;
-		public int ScanRate { get => _ScanRate; set => Set(ref _ScanRate, value); }
+		public int ScanRate
+		{
+			get { return _ScanRate; }
+			set
+			{
+				_ScanRate = value;
+				NotifyPropertyChanged("ScanRate");
+			}
+		}
 		int _Buffer;
 		/// <summary>
 		/// Points kept per pen. StripPen.SetValues needs at least 1, so smaller values are ignored.
 		/// </summary>
-		public int Buffer { get => _Buffer; set { if (value > 0) Set(ref _Buffer, value); } }
+		public int Buffer
+		{
+			get { return _Buffer; }
+			set
+			{
+				if (value < 1) { return; }
+				_Buffer = value;
+				NotifyPropertyChanged("Buffer");
+			}
+		}
 		int _PreTrigger;
-		public int PreTrigger { get => _PreTrigger; set => Set(ref _PreTrigger, value); }
+		public int PreTrigger
+		{
+			get { return _PreTrigger; }
+			set
+			{
+				_PreTrigger = value;
+				NotifyPropertyChanged("PreTrigger");
+			}
+		}
 		int _PostTrigger;
-		public int PostTrigger { get => _PostTrigger; set => Set(ref _PostTrigger, value); }
+		public int PostTrigger
+		{
+			get { return _PostTrigger; }
+			set
+			{
+				_PostTrigger = value;
+				NotifyPropertyChanged("PostTrigger");
+			}
+		}
 		string _UnitText;
-		public string UnitText { get => _UnitText; set => Set(ref _UnitText, value); }
+		public string UnitText
+		{
+			get { return _UnitText; }
+			set
+			{
+				_UnitText = value;
+				NotifyPropertyChanged("UnitText");
+			}
+		}
 		SolidColorBrush _UnitBrush;
 		/// <summary>
 		/// The colour is also kept as a plain value, so that a log save on a worker thread can
 		/// write it without touching the brush.
 		/// </summary>
-		Color unitColor;
-		public SolidColorBrush UnitBrush { get => _UnitBrush; set { unitColor = value.Color; Set(ref _UnitBrush, value); } }
-
-		void Set<T>(ref T field, T value, [CallerMemberName] string name = "")
+		Color _UnitColor;
+		public SolidColorBrush UnitBrush
 		{
-			field = value;
-			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+			get { return _UnitBrush; }
+			set
+			{
+				_UnitColor = value.Color;
+				_UnitBrush = value;
+				NotifyPropertyChanged("UnitBrush");
+			}
+		}
+
+		void NotifyPropertyChanged(string PropertyName)
+		{
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(PropertyName));
 		}
 
 		clsSetup()
@@ -142,8 +198,10 @@ namespace StripchartV
 			return OPCRead.opcRead.Run(ReadOPCPens.Select(t => t.Tag).ToList());
 		}
 
-		public bool LogixSubscribe() => Subscribe(enumDataType.Logix, ref ReadLogixPens, LogixItems, PlcType.ControlLogix, Logix_DataReceived);
-		public bool Micro8xxSubscribe() => Subscribe(enumDataType.Micro8xx, ref ReadMicro8xxPens, Micro8xxItems, PlcType.Micro800, Micro8xx_DataReceived);
+		// Without the extended features (MainWindow.ExtendedFeatures, the licence) Logix, Micro8xx, S7
+		// and Modbus pens are not subscribed.
+		public bool LogixSubscribe() => !MainWindow.ExtendedFeatures || Subscribe(enumDataType.Logix, ref ReadLogixPens, LogixItems, PlcType.ControlLogix, Logix_DataReceived);
+		public bool Micro8xxSubscribe() => !MainWindow.ExtendedFeatures || Subscribe(enumDataType.Micro8xx, ref ReadMicro8xxPens, Micro8xxItems, PlcType.Micro800, Micro8xx_DataReceived);
 		public bool SLC500Subscribe() => Subscribe(enumDataType.SLC500, ref ReadSLC500Pens, SLC500Items, PlcType.Slc500, SLC500_DataReceived);
 		public bool PLC5Subscribe() => Subscribe(enumDataType.PLC5, ref ReadPLC5Pens, PLC5Items, PlcType.Plc5, PLC5_DataReceived);
 
@@ -158,7 +216,7 @@ namespace StripchartV
 			{
 				readPens = ActivePens.Where(t => t.DataType == dataType).ToList();
 				// Looked up first: the Logix lookup moves the Logix tab driver to the pen's address.
-				foreach (StripPen pen in readPens.Where(t => t.Format == enumFormat.Null))
+				foreach (StripPen pen in readPens.Where(t => t.Format == enumFormat.Null || dataType == enumDataType.SLC500 || dataType == enumDataType.PLC5))
 				{
 					pen.Format = GetFormat(pen);
 				}
@@ -190,8 +248,8 @@ namespace StripchartV
 
 		/// <summary>
 		/// A pen with no format takes it from its controller: the Logix and Micro8xx browse windows
-		/// look the tag up (pointed at the pen's address first, as MainWindow does), and SLC 500 and
-		/// PLC-5 tell it from the file letter.
+		/// look the tag up (pointed at the pen's address first, as MainWindow does). SLC 500 and
+		/// PLC-5 pens take it from the file letter on every subscribe, as the tag may have changed.
 		/// </summary>
 		enumFormat GetFormat(StripPen pen)
 		{
@@ -211,6 +269,7 @@ namespace StripchartV
 
 		public bool S7Subscribe()
 		{
+			if (!MainWindow.ExtendedFeatures) return true;
 			try
 			{
 				ReadS7Pens = ActivePens.Where(t => t.DataType == enumDataType.S7).ToList();
@@ -252,6 +311,7 @@ namespace StripchartV
 		/// </summary>
 		public bool ModBusSubscribe()
 		{
+			if (!MainWindow.ExtendedFeatures) return true;
 			try
 			{
 				ReadModbusPens = ActivePens.Where(t => t.isModbusType).ToList();
@@ -387,8 +447,8 @@ namespace StripchartV
 		}
 
 		/// <summary>
-		/// Runs before each plot. A pen with no new point since the last plot counts a fail
-		/// (AddPoint resets the count); from MaxReadFails on it is Faulted and reported, unless its
+		/// Runs before each plot. A pen that is not Faulted counts a fail when no new point came since
+		/// the last plot (AddPoint resets the count); at MaxReadFails it is Faulted and reported once, unless its
 		/// ReadState already shows the failure (MainWindow's ReadError sets Fail, new data sets Data,
 		/// and Sample starts each pen at Normal). A pen that answers again is no longer Faulted.
 		/// </summary>
@@ -400,7 +460,7 @@ namespace StripchartV
 				{
 					pen.Faulted = false;
 				}
-				else if (++pen.ReadFails >= MaxReadFails && pen.ReadState != PlotPen.enumReadState.Fail)
+				else if (!pen.Faulted && ++pen.ReadFails >= MaxReadFails && pen.ReadState != PlotPen.enumReadState.Fail)
 				{
 					pen.Faulted = true;
 					ReadError?.Invoke(pen.Tag, "No Response", "No value read in " + MaxReadFails + " scans");
@@ -433,7 +493,7 @@ namespace StripchartV
 			bw.Write(PreTrigger);
 			bw.Write(PostTrigger);
 			bw.Write(UnitText);
-			bw.Write(new byte[] { unitColor.A, unitColor.R, unitColor.G, unitColor.B });
+			bw.Write(new byte[] { _UnitColor.A, _UnitColor.R, _UnitColor.G, _UnitColor.B });
 			bw.Write(Pens.Count);
 			for (int i = 0; i < Pens.Count; i++)
 			{
@@ -444,14 +504,16 @@ namespace StripchartV
 			foreach (PlotTabItem plot in Plots)
 			{
 				bw.Write((int)plot.PlotFormat);
-				bw.Write(plot.PlotPens.Count);
-				foreach (PlotPenSetup plotPenSetup in plot.PlotPens)
+				// Setups of pens deleted or cut since the last MakePlot are left out.
+				List<PlotPenSetup> plotPens = plot.PlotPens.Where(t => Pens.Contains((StripPen)t.Pen)).ToList();
+				bw.Write(plotPens.Count);
+				foreach (PlotPenSetup plotPenSetup in plotPens)
 				{
 					// Index links the setup back to its pen on Open.
 					plotPenSetup.Index = (ushort)Pens.IndexOf((StripPen)plotPenSetup.Pen);
 					plotPenSetup.Save(bw);
 				}
-				bw.Write(plot.PlotPens.IndexOf(plot.XPen));
+				bw.Write(plotPens.IndexOf(plot.XPen));
 			}
 			bw.Flush();
 			progress?.Close();
@@ -543,7 +605,8 @@ namespace StripchartV
 		/// Reads a CSV as ExportCSV writes it: either a "Time" column and a value column per pen, or
 		/// a "label Time" and "label" column pair per pen. Times are seconds since StartTime or dates
 		/// (yyyy/MM/dd HH:mm:ss.fff); on Open the first date becomes StartTime. Open makes an active
-		/// pen per value column; Import puts each column into the pen of that label, or a new pen.
+		/// pen per value column; Import puts each column into the pen of that label, or a new pen, and
+		/// makes it active.
 		/// </summary>
 		bool ReadCSV(FileStream fileStream, bool import)
 		{
@@ -584,6 +647,7 @@ namespace StripchartV
 					pen = new StripPen { Label = head[column.Key], Color = ColorTools.FavColorDB(Pens.Count), Active = true };
 					Pens.Add(pen);
 				}
+				pen.Active = true;
 				pen.ClearData();
 				SeriesPoint[] points = column.Value.ToArray();
 				pen.PointLineSeries.AddPoints(points, false);
