@@ -411,10 +411,15 @@ namespace StripchartV
 			LogSummary.ClearFiles();
 			clsSetup.Setup.Pens.Clear();
 
-			LightPlot.ChartControl.chartControl.BeginUpdate();
+			// Where Open gave up, Init never followed the last Clear: its BeginUpdate calls are still
+			// open, and this Clear's Init closes them.
+			if (isOpening == false)
+			{
+				LightPlot.ChartControl.chartControl.BeginUpdate();
+				LightPlot.XYChartControl.chartControl.BeginUpdate();
+			}
 			LightPlot.ChartControl.chartControl.Clear();
 
-			LightPlot.XYChartControl.chartControl.BeginUpdate();
 			LightPlot.XYChartControl.chartControl.Clear();
 			// Both flags stay set until Init clears them. They keep the pen and tab handlers quiet
 			// while the setup is rebuilt.
@@ -505,8 +510,6 @@ namespace StripchartV
 					// Open st4
 					if (clsSetup.Setup.Open(fileStream) == false)
 					{
-						LightPlot.ChartControl.chartControl.EndUpdate();
-						LightPlot.XYChartControl.chartControl.EndUpdate();
 						New_Executed(this, new RoutedEventArgs());
 						return;
 					}
@@ -516,8 +519,6 @@ namespace StripchartV
 					// open StripchartV v3
 					if (clsSetup.Setup.OpenST3(fileStream) == false)
 					{
-						LightPlot.ChartControl.chartControl.EndUpdate();
-						LightPlot.XYChartControl.chartControl.EndUpdate();
 						New_Executed(this, new RoutedEventArgs());
 						return;
 					}
@@ -527,8 +528,6 @@ namespace StripchartV
 					// Open CSV
 					if (clsSetup.Setup.OpenCSV(fileStream) == false)
 					{
-						LightPlot.ChartControl.chartControl.EndUpdate();
-						LightPlot.XYChartControl.chartControl.EndUpdate();
                         New_Executed(null, null);
 						Mouse.OverrideCursor = null;
 						return;
@@ -539,8 +538,6 @@ namespace StripchartV
 					// Open TVD
 					if (clsSetup.Setup.OpenTVD(fileStream, Filename) == false)
 					{
-						LightPlot.ChartControl.chartControl.EndUpdate();
-						LightPlot.XYChartControl.chartControl.EndUpdate();
                         New_Executed(null, null);
 						Mouse.OverrideCursor = null;
 						return;
@@ -581,12 +578,6 @@ namespace StripchartV
 			}
 			catch (Exception e)
 			{
-				// Clear's BeginUpdate calls stay open until Init: New_Executed balances only its own.
-				if (isOpening == true)
-				{
-					LightPlot.ChartControl.chartControl.EndUpdate();
-					LightPlot.XYChartControl.chartControl.EndUpdate();
-				}
                 New_Executed(null, null);
 				MessageBox.Show(e.Message, "Open Error");
 			}
@@ -618,8 +609,8 @@ namespace StripchartV
 				plotTab.PropertyChanged += PlotTabItem_PropertyChanged;
 			}
 
-			// Closes the BeginUpdate calls in Clear. Every Clear must be followed by Init (or, where
-			// Open gives up, by these two EndUpdate calls) to keep these paired.
+			// Closes the BeginUpdate calls in Clear. Every Clear must be followed by Init to keep
+			// these paired.
 			LightPlot.ChartControl.chartControl.EndUpdate();
 			LightPlot.XYChartControl.chartControl.EndUpdate();
 
