@@ -74,7 +74,8 @@ namespace LightPlot
             set
             {
                 if (_Pens != null)
-                    foreach (PlotPenSetup ps in _Pens) RemovePen(ps);
+                    foreach (PlotPenSetup ps in _Pens)
+                        RemovePen(ps);
                 _Pens = value;
                 dgPenPlot.ItemsSource = value;
                 if (value == null) return;
@@ -85,7 +86,8 @@ namespace LightPlot
                     ZoomChart.ViewXY.YAxes.Add(ps.Pen.ZoomAxisY);
                     ZoomChart.ViewXY.PointLineSeries.Add(ps.Pen.ZoomPointLineSeries);
                 }
-                PlotPenSetup selected = value.FirstOrDefault(t => t.isSelected) ?? value.FirstOrDefault(t => t.isVisible);
+                PlotPenSetup selected = value.FirstOrDefault(t => t.isSelected);
+                if (selected == null) selected = value.FirstOrDefault(t => t.isVisible);
                 if (selected != null) SelectPen(selected);
                 if (RedCursor.Visible) UpdateCursorValues();
             }
@@ -147,7 +149,8 @@ namespace LightPlot
                 {
                     Chart.ViewXY.ClearZoomStack();
                     XAxis.SetRange(XAxis.RangeRevertMinimum, XAxis.RangeRevertMaximum);
-                    foreach (AxisY axisY in Chart.ViewXY.YAxes) axisY.SetRange(axisY.RangeRevertMinimum, axisY.RangeRevertMaximum);
+                    foreach (AxisY axisY in Chart.ViewXY.YAxes)
+                        axisY.SetRange(axisY.RangeRevertMinimum, axisY.RangeRevertMaximum);
                 }
                 ZoomChart.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
                 EndUpdate();

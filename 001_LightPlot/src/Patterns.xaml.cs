@@ -257,6 +257,7 @@ namespace LightPlot
 
             tbPattern.DataContext = this;
             lbPatternShow.DataContext = this;
+            dgPatterns.ItemsSource = SavedPatterns;
 
             ColorSet.colorSet.PropertyChanged += ColorSet_PropertyChanged;
 

@@ -77,7 +77,8 @@ namespace LightPlot
             set
             {
                 _Color = value;
-                foreach (PointLineSeriesBase s in AllSeries) s.LineStyle.Color = value;
+                foreach (PointLineSeriesBase s in AllSeries)
+                    s.LineStyle.Color = value;
                 NotifyPropertyChanged("Color");
                 NotifyPropertyChanged("Stroke");
             }
@@ -95,7 +96,8 @@ namespace LightPlot
             set
             {
                 _Width = value;
-                foreach (PointLineSeriesBase s in AllSeries) s.LineStyle.Width = value;
+                foreach (PointLineSeriesBase s in AllSeries)
+                    s.LineStyle.Width = value;
                 NotifyPropertyChanged("Width");
             }
         }
@@ -165,7 +167,14 @@ namespace LightPlot
         internal BackgroundWorker Blinker(Action<double> SetWidth)
         {
             BackgroundWorker bw = new BackgroundWorker { WorkerReportsProgress = true };
-            bw.DoWork += (s, e) => { for (int i = 1; i <= 6; i++) { bw.ReportProgress(i); Thread.Sleep(150); } };
+            bw.DoWork += (s, e) =>
+            {
+                for (int i = 1; i <= 6; i++)
+                {
+                    bw.ReportProgress(i);
+                    Thread.Sleep(150);
+                }
+            };
             bw.ProgressChanged += (s, e) => SetWidth(e.ProgressPercentage % 2 == 1 ? Width + 3 : Width);
             return bw;
         }

@@ -349,11 +349,8 @@ namespace LightPlot
             Pen.Max = Max;
             Pen.Min = Min;
 
-            if (!isXPen)
-            {
-                Pen.XYPointLineSeries.Visible = isVisible;
-                Pen.XYZoomPointLineSeries.Visible = isVisible;
-            }
+            Pen.XYPointLineSeries.Visible = isVisible && !isXPen;
+            Pen.XYZoomPointLineSeries.Visible = isVisible && !isXPen;
 
             Pen.PointLineSeries.Visible = isVisible;
             Pen.ZoomPointLineSeries.Visible = isVisible;

@@ -77,7 +77,8 @@ namespace LightPlot
             set
             {
                 _isShowAll = value;
-                foreach (PlotPenSetup ps in PlotPens) ps.NotifyPropertyChanged("isShowRow");
+                foreach (PlotPenSetup ps in PlotPens)
+                    ps.NotifyPropertyChanged("isShowRow");
                 NotifyPropertyChanged("isShowAll");
             }
         }
@@ -89,7 +90,8 @@ namespace LightPlot
             set
             {
                 _isShowAllPattern = value;
-                foreach (PlotPenSetup ps in PlotPens) ps.NotifyPropertyChanged("isShowRowPattern");
+                foreach (PlotPenSetup ps in PlotPens)
+                    ps.NotifyPropertyChanged("isShowRowPattern");
                 NotifyPropertyChanged("isShowAllPattern");
             }
         }
@@ -113,23 +115,11 @@ namespace LightPlot
             }
         }
 
-        private string _PatternGroup = "Select";
-        /// <summary>As Group, for the pens of the pattern plot.</summary>
-        public string PatternGroup
-        {
-            get { return _PatternGroup; }
-            set
-            {
-                _PatternGroup = value;
-                ShowGroup(value, (ps, v) => ps.isVisiblePattern = v);
-                NotifyPropertyChanged("PatternGroup");
-            }
-        }
-
         private void ShowGroup(string Group, Action<PlotPenSetup, bool> Show)
         {
             if (Group == null || Group == "Select") return;
-            foreach (PlotPenSetup ps in PlotPens) Show(ps, Group == "All" || (Group != "None" && ps.Pen.Group == Group));
+            foreach (PlotPenSetup ps in PlotPens)
+                Show(ps, Group == "All" || (Group != "None" && ps.Pen.Group == Group));
         }
 
         private PlotPenSetup _XPen;
@@ -142,7 +132,8 @@ namespace LightPlot
                 // The pen list drops its choice while the pens are rebuilt; the X pen stays.
                 if (value == null) return;
                 _XPen = value;
-                foreach (PlotPenSetup ps in PlotPens) ps.isXPen = ps == value;
+                foreach (PlotPenSetup ps in PlotPens)
+                    ps.isXPen = ps == value;
                 if (isShown) PlotXY();
                 NotifyPropertyChanged("XPen");
             }
@@ -151,9 +142,17 @@ namespace LightPlot
         public void Plot()
         {
             isShown = true;
-            // A plot with no pen shown shows them all.
+            // A plot with no pen shown shows them all and selects the first, whose Y axis is then drawn.
             if (!PlotPens.Any(t => t.isVisible))
-                foreach (PlotPenSetup ps in PlotPens) ps.isVisible = true;
+            {
+                foreach (PlotPenSetup ps in PlotPens)
+                    ps.isVisible = true;
+                PlotPenSetup first = PlotPens.FirstOrDefault(t => t.isVisible);
+                if (first != null) first.isSelected = true;
+            }
+            // The pens' lines and axes are shared by every tab: this tab's settings are put on them.
+            foreach (PlotPenSetup ps in PlotPens)
+                ps.SetVals();
             switch (PlotFormat)
             {
                 case enumPlotFormat.TimeStrip:
@@ -211,7 +210,11 @@ namespace LightPlot
 
         public void Clear()
         {
-            foreach (PlotPenSetup ps in PlotPens) ps.Clear();
+            // A chart that holds this tab's pens lets go of them first: emptied, they could not be taken off.
+            if (ChartControl.chartControl.Pens == PlotPens) ChartControl.chartControl.Pens = null;
+            if (XYChartControl.chartControl.Pens == PlotPens) XYChartControl.chartControl.Pens = null;
+            foreach (PlotPenSetup ps in PlotPens)
+                ps.Clear();
             PlotPens.Clear();
             isShown = false;
             Content = null;
@@ -236,8 +239,9 @@ namespace LightPlot
             if (xSpan.isSingleTime)
             {
                 table.Columns.Add("T0", timeType).Caption = "Time";
-                for (int i = 0; i < pens.Count; i++) table.Columns.Add("V" + i, typeof(double)).Caption = pens[i].Label;
-                SeriesPoint[] times = pens.OrderByDescending(t => t.PointLineSeries.PointCount).FirstOrDefault()?.PointLineSeries.Points ?? new SeriesPoint[0];
+                for (int i = 0; i < pens.Count; i++)
+                    table.Columns.Add("V" + i, typeof(double)).Caption = pens[i].Label;
+                SeriesPoint[] times = pens.Count > 0 ? pens.OrderByDescending(t => t.PointLineSeries.PointCount).First().PointLineSeries.Points : new SeriesPoint[0];
                 for (int r = 0; r < times.Length; r++)
                 {
                     DataRow row = table.NewRow();

@@ -108,7 +108,7 @@ namespace LightPlot
         /// <summary>Fits the range to the data of the shown pens in whole seconds; with no data 0 to Span.</summary>
         public void AutoScale()
         {
-            var series = (ChartControl.chartControl.Pens ?? Enumerable.Empty<PlotPenSetup>())
+            var series = (ChartControl.chartControl.Pens != null ? ChartControl.chartControl.Pens : Enumerable.Empty<PlotPenSetup>())
                 .Select(t => t.Pen.PointLineSeries).Where(t => t.PointCount > 0).ToList();
             double min = series.Count > 0 ? Math.Floor(series.Min(t => t.Points[0].X)) : 0;
             double max = series.Count > 0 ? Math.Ceiling(series.Max(t => t.Points[t.PointCount - 1].X)) : Span;

@@ -22,7 +22,7 @@ namespace LightPlot
     /// Clearing the flag drops the zoom stack and restores the revert ranges of X and every Y axis
     /// in one update. The zoom chart, with the full ranges, shows while it is set.
     /// </summary>
-    public bool isZoomed { get { return _isZoomed; } set { _isZoomed = value; ZoomChart.Visibility = value ? Visibility.Visible : Visibility.Collapsed; if (!value) { Chart.BeginUpdate(); Chart.ViewXY.ClearZoomStack(); XAxis.SetRange(XAxis.RangeRevertMinimum, XAxis.RangeRevertMaximum); foreach (var axisY in Chart.ViewXY.YAxes) axisY.SetRange(axisY.RangeRevertMinimum, axisY.RangeRevertMaximum); Chart.EndUpdate(); } } }
+    public bool isZoomed { get { return _isZoomed; } set { _isZoomed = value; ZoomChart.Visibility = value ? Visibility.Visible : Visibility.Collapsed; if (value) ZoomChart.ViewXY.XAxes[0].SetRange(XAxis.RangeRevertMinimum, XAxis.RangeRevertMaximum); else { Chart.BeginUpdate(); Chart.ViewXY.ClearZoomStack(); XAxis.SetRange(XAxis.RangeRevertMinimum, XAxis.RangeRevertMaximum); foreach (var axisY in Chart.ViewXY.YAxes) axisY.SetRange(axisY.RangeRevertMinimum, axisY.RangeRevertMaximum); Chart.EndUpdate(); } } }
     private bool _isZoomed = false;
 
     public AxisX XAxis { get { return Chart.ViewXY.XAxes[0]; } }
@@ -44,7 +44,7 @@ namespace LightPlot
     public FontObject FontObject { get { return _FontObject; } set { _FontObject = value; value.SetFont(YAxisPlot); value.SetFont(XAxisPlot); vbValue.FontSize = value.FontSize; } }
     private FontObject _FontObject = new FontObject(new TextBlock());
 
-    private XYChartControl()
+    public XYChartControl()
     {
       #region " Setup "
 
@@ -384,7 +384,9 @@ namespace LightPlot
       get { return _Pens; }
       set
       {
-        if (_Pens != null) foreach (PlotPenSetup ps in _Pens) RemovePen(ps);
+        if (_Pens != null)
+          foreach (PlotPenSetup ps in _Pens)
+            RemovePen(ps);
         _Pens = value;
         dgPenPlot.ItemsSource = value;
         if (value == null) return;
@@ -393,7 +395,8 @@ namespace LightPlot
           Chart.ViewXY.FreeformPointLineSeries.Add(ps.Pen.XYPointLineSeries);
           ZoomChart.ViewXY.FreeformPointLineSeries.Add(ps.Pen.XYZoomPointLineSeries);
         }
-        PlotPenSetup selected = value.FirstOrDefault(t => t.isSelected && !t.isXPen) ?? value.FirstOrDefault(t => t.isVisible && !t.isXPen);
+        PlotPenSetup selected = value.FirstOrDefault(t => t.isSelected && !t.isXPen);
+        if (selected == null) selected = value.FirstOrDefault(t => t.isVisible && !t.isXPen);
         if (selected != null) SelectPen(selected);
       }
     }

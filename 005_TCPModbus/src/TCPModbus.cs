@@ -64,7 +64,15 @@ namespace TCPModbus
         TcpClient client;
         ushort transaction;
         int setupBuilt = -1;
-        List<(enumModbusType Type, ReadItem Block, List<ModbusItem> Items)> reads = new List<(enumModbusType, ReadItem, List<ModbusItem>)>();
+        List<BlockRead> reads = new List<BlockRead>();
+
+        /// <summary>One block read of a data area and the items it fills.</summary>
+        class BlockRead
+        {
+            public enumModbusType Type;
+            public ReadItem Block;
+            public List<ModbusItem> Items = new List<ModbusItem>();
+        }
 
         public TCPModbus()
         {
@@ -143,14 +151,14 @@ namespace TCPModbus
             foreach (var area in Items.ToList().GroupBy(t => t.ModbusType))
             {
                 bool bits = area.Key == enumModbusType.Coil || area.Key == enumModbusType.DiscreteInput;
-                (enumModbusType Type, ReadItem Block, List<ModbusItem> Items) read = default;
+                BlockRead read = null;
                 foreach (ModbusItem item in area.OrderBy(t => t.Address))
                 {
                     int start = item.Address - 1;
                     int end = start + (bits ? 1 : item.LengthMult);
-                    if (read.Block == null || start > read.Block.StartAddress + read.Block.Count || end - read.Block.StartAddress > (bits ? 2000 : 125))
+                    if (read == null || start > read.Block.StartAddress + read.Block.Count || end - read.Block.StartAddress > (bits ? 2000 : 125))
                     {
-                        read = (area.Key, new ReadItem { StartAddress = (ushort)start }, new List<ModbusItem>());
+                        read = new BlockRead { Type = area.Key, Block = new ReadItem { StartAddress = (ushort)start } };
                         reads.Add(read);
                     }
                     read.Block.Count = (ushort)Math.Max(read.Block.Count, end - read.Block.StartAddress);

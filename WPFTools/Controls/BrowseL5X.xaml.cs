@@ -72,7 +72,7 @@ namespace WPFTools.Controls
                 if (data != null)
                     AddData(parent, prefix + name, name, data);
                 else
-                    AddItem(parent, prefix + name, name, (string)tag.Attribute("DataType") ?? (string)tag.Attribute("TagType"), TypeCode((string)tag.Attribute("DataType")));
+                    AddItem(parent, prefix + name, name, tag.Attribute("DataType") != null ? (string)tag.Attribute("DataType") : (string)tag.Attribute("TagType"), TypeCode((string)tag.Attribute("DataType")));
             }
         }
 

@@ -28,7 +28,8 @@ namespace WPFTools.Tools
 
         static string Get(string App, string Name, string Default)
         {
-            return Get(App, Name) as string ?? Default;
+            string value = Get(App, Name) as string;
+            return value != null ? value : Default;
         }
 
         static void Set(string App, string Name, IFormattable Value)
