@@ -44,6 +44,7 @@ namespace TCPModbus
             TVItem root = new TVItem();
             // The root label takes the IP at construction and does not follow later edits.
             root.Label = tcpModbus.ModbusIPAddress;
+            root.isItem = false;
             this.KeyDown += ModbusBrowse_KeyDown;
 
             tvBrowse.ItemDoubleClicked += TvBrowse_MouseDoubleClick;
@@ -145,7 +146,7 @@ namespace TCPModbus
         private void TvBrowse_MouseDoubleClick(object sender, EventArgs e)
         {
             TVItem t = sender as TVItem;
-            if (t == null) return;
+            if (t == null || !t.isItem) return;
             // A double-click sends a single "code,number,IP" triple, such as "MODHR,12,IP".
             ItemDoubleClick?.Invoke(t.ItemID + "," + t.PLCTag + "," + tcpModbus.ModbusIPAddress);
         }

@@ -93,6 +93,9 @@ namespace WPFTools.Controls
                     foreach (XElement element in data.Elements("Element"))
                     {
                         string index = (string)element.Attribute("Index");
+                        // An element of a multi-dimensional array ("[0,1]") would split its record.
+                        if (index.Contains(","))
+                            continue;
                         XElement inner = element.Elements().FirstOrDefault();
                         if (inner != null)
                             AddData(array, tag + index, label + index, inner);

@@ -172,10 +172,10 @@ namespace StripchartV.Controls
                     break;
 
                 // L5X does not set DataType. It keeps the pen's existing type and prefixes
-                // "[Topic]" only when that type is already Micro8xx.
+                // "[Topic]" only when that type is OPC.
                 case "L5X":
                     pen.SetTag(tags[i + 2]);
-                    if (pen.DataType == enumDataType.Micro8xx)
+                    if (pen.DataType == enumDataType.OPC)
                         pen.Tag = "[Topic]" + pen.Tag;
                     pen.IPAddress = tags[i + 3];
                     format = ushort.Parse(tags[i + 4]);
