@@ -1415,7 +1415,8 @@ namespace StripchartV
 					{
 						if (clsSetup.Setup.isLive == true)
 						{
-							// Enable
+							// Enable. Without the extended features (the licence) Logix, Micro8xx and S7 pens
+							// stay unsubscribed, as clsSetup's subscribes leave them.
 							stripPen.ReadState = LightPlot.PlotPen.enumReadState.Normal;
 							// Data collected before the pen was switched off is dropped before it
 							// is re-subscribed.
@@ -1431,7 +1432,7 @@ namespace StripchartV
 								}
 								OPCRead.opcRead.AddItems(new List<string>() { stripPen.Tag });
 							}
-							else if (stripPen.DataType == enumDataType.Logix)
+							else if (stripPen.DataType == enumDataType.Logix && ExtendedFeatures)
 							{
 								clsSetup.Setup.ReadLogixPens.Add(stripPen);
 
@@ -1457,7 +1458,7 @@ namespace StripchartV
 
 								logix.Subscribe(stripPen.Tag, stripPen.Format);
 							}
-							else if (stripPen.DataType == enumDataType.Micro8xx)
+							else if (stripPen.DataType == enumDataType.Micro8xx && ExtendedFeatures)
 							{
 								clsSetup.Setup.ReadMicro8xxPens.Add(stripPen);
 
@@ -1506,7 +1507,7 @@ namespace StripchartV
 
 								logix.Subscribe(stripPen.Tag, stripPen.Format);
 							}
-							else if (stripPen.DataType == enumDataType.S7)
+							else if (stripPen.DataType == enumDataType.S7 && ExtendedFeatures)
 							{
 								clsSetup.Setup.ReadS7Pens.Add(stripPen);
 
