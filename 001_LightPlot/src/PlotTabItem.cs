@@ -147,8 +147,7 @@ namespace LightPlot
             {
                 foreach (PlotPenSetup ps in PlotPens)
                     ps.isVisible = true;
-                PlotPenSetup first = PlotPens.FirstOrDefault(t => t.isVisible);
-                if (first != null) first.isSelected = true;
+                if (PlotPens.Count > 0) PlotPens[0].isSelected = true;
             }
             // The pens' lines and axes are shared by every tab: this tab's settings are put on them.
             foreach (PlotPenSetup ps in PlotPens)
