@@ -2830,19 +2830,20 @@ namespace StripchartV
 			{
 				// Find new pen
 				StripPen cellPen = dgPenSetup.SelectedCells[0].Item as StripPen;
+				int k = clsSetup.Setup.Pens.IndexOf(cellPen);
 				if (cellPen.Active == false)
 				{
 					stripPen = cellPen;
 				}
-				else if (dgPenSetup.SelectedIndex < clsSetup.Setup.Pens.Count - 1 && clsSetup.Setup.Pens[dgPenSetup.SelectedIndex + 1].Active == false)
+				else if (k < clsSetup.Setup.Pens.Count - 1 && clsSetup.Setup.Pens[k + 1].Active == false)
 				{
-					stripPen = clsSetup.Setup.Pens[dgPenSetup.SelectedIndex + 1];
+					stripPen = clsSetup.Setup.Pens[k + 1];
 				}
 				else
 				{
 					// Add a new pen if none are available after current
 					stripPen = new StripPen();
-					clsSetup.Setup.Pens.Insert(dgPenSetup.SelectedIndex + 1, stripPen);
+					clsSetup.Setup.Pens.Insert(k + 1, stripPen);
 				}
 
 				// Keep the same group
@@ -3013,6 +3014,8 @@ namespace StripchartV
 					foreach (StripPen stripPen in clsSetup.Setup.ActivePens)
 					{
 						stripPen.ReadState = LightPlot.PlotPen.enumReadState.Normal;
+						stripPen.Faulted = false;
+						stripPen.ReadFails = 0;
 					}
 
 					// Set running state

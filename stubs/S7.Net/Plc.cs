@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace S7.Net
 {
-    public enum CpuType { S71200 = 30 }
+    public enum CpuType { S7200 = 0, Logo0BA8 = 1, S7200Smart = 2, S7300 = 10, S7400 = 20, S71200 = 30, S71500 = 40 }
 
     public class Plc
     {

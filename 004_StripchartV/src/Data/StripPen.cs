@@ -957,13 +957,13 @@ namespace StripchartV.Data
 		{
 
 			Label = Encoding.UTF8.GetString(Arr, 0, 60).TrimEnd('\0');
-			Tag = Encoding.UTF8.GetString(Arr, 120, 100).TrimEnd('\0');
 			int en = BitConverter.ToInt32(Arr, 220);
 			// Out-of-range type codes leave DataType unchanged.
 			if (en >= 0 && en < 10)
 			{
 				DataType = (enumDataType)en;
 			}
+			Tag = Encoding.UTF8.GetString(Arr, 120, 100).TrimEnd('\0');
 			ModFormat = (enumModFormat)BitConverter.ToInt32(Arr, 224);
 			IPAddress = Encoding.UTF8.GetString(Arr, 228, 15).TrimEnd('\0');
 			ModSwap = (enumModSwap)BitConverter.ToInt32(Arr, 243);

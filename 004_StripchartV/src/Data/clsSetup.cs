@@ -450,7 +450,7 @@ namespace StripchartV
 		/// Runs before each plot. A pen that is not Faulted counts a fail when no new point came since
 		/// the last plot (AddPoint resets the count); at MaxReadFails it is Faulted and reported once, unless its
 		/// ReadState already shows the failure (MainWindow's ReadError sets Fail, new data sets Data,
-		/// and Sample starts each pen at Normal). A pen that answers again is no longer Faulted.
+		/// and Sample starts each pen at Normal, not Faulted, with no fails). A pen that answers again is no longer Faulted.
 		/// </summary>
 		public void CheckResponse()
 		{
