@@ -16,6 +16,7 @@ namespace LightPlot
     {
         System.Data.DataTable dtable;
         PlotTabItem plotTabItem;
+        bool isReload;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -64,10 +65,14 @@ namespace LightPlot
             // Clears the grid so stale rows are not shown while the worker runs.
             dgData.ItemsSource = null;
 
-            // The handler removes itself on completion, so each call produces one refresh.
+            // The handler removes itself on completion and is added once, so each load produces
+            // one refresh. A load already running is followed by a new one when it completes.
+            plotTabItem.bwTable.RunWorkerCompleted -= BwTable_RunWorkerCompleted;
             plotTabItem.bwTable.RunWorkerCompleted += BwTable_RunWorkerCompleted;
 
-            plotTabItem.bwTable.RunWorkerAsync(false);
+            isReload = plotTabItem.bwTable.IsBusy;
+            if (!isReload)
+                plotTabItem.bwTable.RunWorkerAsync(false);
         }
 
         public void Copy_Click(object sender, RoutedEventArgs e)
@@ -97,6 +102,12 @@ namespace LightPlot
 
         private void BwTable_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            if (isReload)
+            {
+                plotTabItem.bwTable.RunWorkerCompleted -= BwTable_RunWorkerCompleted;
+                GetData();
+                return;
+            }
             dtable = (e.Result as DataTable);
 
             Mouse.OverrideCursor = Cursors.Wait;

@@ -423,7 +423,7 @@ namespace LightPlot
                     vbValue.Visibility = Visibility.Visible;
                     // pointNo is only meaningful because PlotData writes the points in the same
                     // visible-pen order that is used here.
-                    PlotPenSetup Pen = Pens.Where(t => t.isVisiblePattern).ElementAt(pointNo);
+                    PlotPenSetup Pen = Pens.Where(t => t.isVisiblePattern).ElementAtOrDefault(pointNo);
                     if (Pen != null)
                     {
                         // This inverts the mapping in PlotData: the radius of the point goes back
@@ -548,10 +548,11 @@ namespace LightPlot
                 string[] Vals = Pen.Pen.Label.Split(new string[] { Pattern }, StringSplitOptions.RemoveEmptyEntries);
                 if (Vals.Length > 1)
                 {
-                    for (int i = 1; i < Vals[1].Length; i++)
+                    string Num = Vals[1].Replace(" ", "");
+                    for (int i = 1; i <= Num.Length; i++)
                     {
                         int a;
-                        if (!int.TryParse(Vals[1].Replace(" ", "").Substring(0, i), out a))
+                        if (!int.TryParse(Num.Substring(0, i), out a))
                         {
                             break;
                         }
@@ -839,10 +840,11 @@ namespace LightPlot
         }
 
         /// <summary>
-        /// Draws one closed polygon. Point i takes value j; once j reaches Amps.Count it wraps to 0
-        /// and writes one last point, so the shape ends on its first spoke. The series therefore
-        /// needs Amps.Count + 1 points to close; with fewer, the loop stops at PointCount and
-        /// leaves the shape open. Amps and Pens are matched by index.
+        /// Draws one closed polygon. Point i takes value j; once j reaches Amps.Count, or Pens.Count
+        /// when a saved pattern holds more values than there are pens now, it wraps to 0 and writes
+        /// one last point, so the shape ends on its first spoke. The series therefore needs
+        /// Amps.Count + 1 points to close; with fewer, the loop stops at PointCount and leaves the
+        /// shape open. Amps and Pens are matched by index.
         /// </summary>
         private void PlotData(Arction.Wpf.Charting.SeriesXY.FreeformPointLineSeries line, List<float> Amps, List<PlotPenSetup> Pens)
         {
@@ -851,7 +853,7 @@ namespace LightPlot
             bool done = false;
             while (!done)
             {
-                if (j == Amps.Count)
+                if (j == Amps.Count || j == Pens.Count)
                 {
                     j = 0;
                     done = true;

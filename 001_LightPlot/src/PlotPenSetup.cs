@@ -188,8 +188,8 @@ namespace LightPlot
                         _Max = psFirst.Max;
                         _Min = psFirst.Min;
 
-                        psFirst.NotifyPropertyChanged("Max");
-                        psFirst.NotifyPropertyChanged("Min");
+                        NotifyPropertyChanged("Max");
+                        NotifyPropertyChanged("Min");
                     }
                 }
 

@@ -291,10 +291,10 @@ namespace LightPlot
           YAxis.CoordToValue((float)(rZoomMain.Margin.Top + rZoomMain.ActualHeight), out b, false);
           YAxis.CoordToValue((float)(rZoomMain.Margin.Top), out t, false);
           YAxis.SetRange(b, t);
-          Chart.EndUpdate();
           e.Handled = true;
           if (!isZoomed) isZoomed = true;
         }
+        Chart.EndUpdate();
       }
       isPanning = false;
       Chart.ReleaseMouseCapture();
@@ -324,12 +324,13 @@ namespace LightPlot
       // Both distances from the cursor value are scaled so the point under the cursor stays put.
       // For example, a range of 0..100 with the cursor at 50 and ratio 1.2 gives 8.33..91.67.
       l = x - (x - l) / ratio; r = x + (r - x) / ratio;
-      // bRevert stays true only while every bound so far has passed its revert limit. When all
-      // four X and Y bounds overshoot, the final isZoomed = false restores the full ranges.
+      // A bound past its revert limit is held at it. bRevert stays true only while every bound so
+      // far has passed its limit. When all four X and Y bounds overshoot, the final isZoomed =
+      // false restores the full ranges.
       bRevert &= l < XAxis.RangeRevertMinimum;
-      if (bRevert) l = XAxis.RangeRevertMinimum;
+      if (l < XAxis.RangeRevertMinimum) l = XAxis.RangeRevertMinimum;
       bRevert &= r > XAxis.RangeRevertMaximum;
-      if (bRevert) r = XAxis.RangeRevertMaximum;
+      if (r > XAxis.RangeRevertMaximum) r = XAxis.RangeRevertMaximum;
       XAxis.SetRange(l, r);
 
       YAxis.CoordToValue((int)pt.Y, out double y, false);
@@ -337,9 +338,9 @@ namespace LightPlot
       double t = YAxis.Maximum;
       b = y - (y - b) / ratio; t = y + (t - y) / ratio;
       bRevert &= b < YAxis.RangeRevertMinimum;
-      if (bRevert) b = YAxis.RangeRevertMinimum;
+      if (b < YAxis.RangeRevertMinimum) b = YAxis.RangeRevertMinimum;
       bRevert &= t > YAxis.RangeRevertMaximum;
-      if (bRevert) t = YAxis.RangeRevertMaximum;
+      if (t > YAxis.RangeRevertMaximum) t = YAxis.RangeRevertMaximum;
       YAxis.SetRange(b, t);
 
       // Marking the chart as zoomed allows middle-button panning after a wheel zoom.

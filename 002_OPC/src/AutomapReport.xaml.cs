@@ -207,7 +207,8 @@ namespace OPC
             double score = 999;
             TVItem Best = tvi;
 
-            string Tfirst = tag.Split('.')[level];
+            // Below the tag's last segment, branches are compared with that last segment.
+            string Tfirst = tag.Split('.')[Math.Min(level, tag.Split('.').Length - 1)];
             string Tlast = tag.Split('.').Last();
 
             int tflen = tag.Length;
@@ -223,8 +224,6 @@ namespace OPC
 
                 if (t.isItem)
                 {
-                    // tflen ends as the length of the last segment compared, and the acceptance
-                    // threshold below uses that length.
                     tflen = Tlast.Length;
 
                     string TI = t.PLCTag.Split('.').Last();
@@ -263,6 +262,8 @@ namespace OPC
                 }
 
             }
+            // The acceptance threshold is the length of the segment the best child was compared with.
+            tflen = Best.isItem ? Tlast.Length : Tfirst.Length;
             if (!Best.isItem)
             {
                 if (score < tflen / 2)
@@ -283,6 +284,11 @@ namespace OPC
                         {
                             t.Items.Add(ttt);
                         }
+                    }
+                    // With no branch left below, the tag has no match.
+                    if (t.Items.Count == 0)
+                    {
+                        return null;
                     }
                     return FindBest(t, tag);
                 }

@@ -65,7 +65,7 @@ namespace OPC
 
                 if (value == null)
                 {
-                    _OPCServer = "null";
+                    value = "null";
                 }
                 else
                 {
@@ -341,7 +341,8 @@ namespace OPC
                     return false;
                 }
 
-                opcRefGroup = null;
+                // The previous group stops its callbacks, whose handles would index the new RefTags.
+                opcRefGroup?.Dispose();
 
                 int res = 0;
                 opcRefGroup = new RefreshGroup(Srv, DataChangedHandler);
@@ -477,19 +478,20 @@ namespace OPC
 
                 // The client handle is the item's position in GetItemsInGroup, which Read uses as
                 // an index into Tags.
-                i = 0;
+                int h = 0;
                 foreach (ItemDef item in items)
                 {
-                    ClHandles.Add(i);
+                    ClHandles.Add(h);
                     TagSrvHandles.Add(item.OpcIInfo.HandleServer);
-                    i++;
+                    h++;
                 }
 
                 opcGroup.OpcGrp.SetClientHandles(TagSrvHandles.ToArray(), ClHandles.ToArray(), out int[] pErrors);
             }
             catch (Exception ex)
             {
-                OPCError(AddTags[i], "Add Items Error", ex.Message);
+                // i is past the last tag when setting the handles failed.
+                OPCError(i < AddTags.Count ? AddTags[i] : "", "Add Items Error", ex.Message);
                 return false;
             }
 
@@ -530,19 +532,19 @@ namespace OPC
                 RefTagSrvHandles.Clear();
                 List<int> ClHandles = new List<int>();
 
-                i = 0;
+                int h = 0;
                 foreach (ItemDef item in items)
                 {
-                    ClHandles.Add(i);
+                    ClHandles.Add(h);
                     RefTagSrvHandles.Add(item.OpcIInfo.HandleServer);
-                    i++;
+                    h++;
                 }
 
                 opcRefGroup.OpcGrp.SetClientHandles(RefTagSrvHandles.ToArray(), ClHandles.ToArray(), out int[] pErrors);
             }
             catch (Exception ex)
             {
-                OPCError(AddTags[i], "Add Refresh Items Error", ex.Message);
+                OPCError(i < AddTags.Count ? AddTags[i] : "", "Add Refresh Items Error", ex.Message);
                 return false;
             }
 
@@ -551,8 +553,8 @@ namespace OPC
         }
 
         /// <summary>
-        /// Replaces the sync group with a new one that holds only Tag. Tags and TagSrvHandles are
-        /// left unchanged.
+        /// Adds Tag to a group of its own, so the polled group, Tags and TagSrvHandles stay as they
+        /// are.
         /// </summary>
         public bool CheckItem(string Tag)
         {
@@ -563,12 +565,10 @@ namespace OPC
                     return false;
                 }
 
-                opcGroup = null;
-
-                opcGroup = new SyncIOGroup(Srv);
+                SyncIOGroup group = new SyncIOGroup(Srv);
 
 
-                return (opcGroup.Add(Tag) == 0);
+                return (group.Add(Tag) == 0);
             }
             catch (Exception ex)
             {
@@ -640,19 +640,19 @@ namespace OPC
                 TagSrvHandles.Clear();
                 List<int> ClHandles = new List<int>();
 
-                i = 0;
+                int h = 0;
                 foreach (ItemDef item in items)
                 {
-                    ClHandles.Add(i);
+                    ClHandles.Add(h);
                     TagSrvHandles.Add(item.OpcIInfo.HandleServer);
-                    i++;
+                    h++;
                 }
 
                 opcGroup.OpcGrp.SetClientHandles(TagSrvHandles.ToArray(), ClHandles.ToArray(), out int[] pErrors);
             }
             catch (Exception ex)
             {
-                OPCError(DelTags[i], "Remove Items Error", ex.Message);
+                OPCError(i < DelTags.Count ? DelTags[i] : "", "Remove Items Error", ex.Message);
             }
 
         }
@@ -675,7 +675,9 @@ namespace OPC
 
             IsReading = true;
 
-            bwRead.RunWorkerAsync();
+            // The worker gets the group, handles and tags as they are now, so the UI thread can
+            // change them while it reads.
+            bwRead.RunWorkerAsync(new object[] { opcGroup, TagSrvHandles.ToArray(), Tags.ToArray() });
         }
 
         private void BwRead_DoWork(object sender, DoWorkEventArgs e)
@@ -683,9 +685,11 @@ namespace OPC
             try
             {
                 FaultTag = "";
+                object[] args = (object[])e.Argument;
+                string[] tags = (string[])args[2];
                 // OPC_DS_DEVICE asks the server to read from the device rather than from its
                 // cache.
-                opcGroup.OpcGrp.Read(OPCDATASOURCE.OPC_DS_DEVICE, TagSrvHandles.ToArray(), out OPCItemState[] opcValues);
+                ((SyncIOGroup)args[0]).OpcGrp.Read(OPCDATASOURCE.OPC_DS_DEVICE, (int[])args[1], out OPCItemState[] opcValues);
 
                 // Leaves Result null, so the completed handler raises no event.
                 if (opcValues == null)
@@ -699,8 +703,8 @@ namespace OPC
                 {
                     OPCResult r = new OPCResult();
 
-                    // Items with an error, a null value, or a handle outside Tags are dropped, so
-                    // results can hold fewer entries than Tags.
+                    // Items with an error, a null value, or a handle outside tags are dropped, so
+                    // results can hold fewer entries than tags.
                     if (opcValues[i].Error == 0)
                     {
                         r.Quality = opcValues[i].Quality;
@@ -714,9 +718,9 @@ namespace OPC
 
                             int j = opcValues[i].HandleClient;
 
-                            if (j < Tags.Count)
+                            if (j < tags.Length)
                             {
-                                r.Tag = Tags[j];
+                                r.Tag = tags[j];
                                 // Tracks the last tag read successfully, which is used to label a
                                 // read exception.
                                 FaultTag = r.Tag;

@@ -34,9 +34,10 @@ namespace PLCReadLib
         /// </summary>
         private async void S7ReadTest()
         {
+            Plc plc = null;
             try
             {
-                Plc plc = new Plc(CpuType.S71200, "192.168.0.1", 0, 1);
+                plc = new Plc(CpuType.S71200, "192.168.0.1", 0, 1);
                 plc.Open();
                 bool Connected = plc.IsConnected;
                 var oBool = (bool)plc.Read("M0.0");
@@ -51,6 +52,7 @@ namespace PLCReadLib
             }
             catch (Exception ex)
             {
+                plc?.Close();
                 MessageBox.Show(ex.Message);
             }
         }

@@ -109,7 +109,7 @@ namespace TCPModbus
             {
                 if (!tcpModbus.Connected)
                 {            
-                    System.Net.NetworkInformation.Ping pinger = new System.Net.NetworkInformation.Ping();
+                    using System.Net.NetworkInformation.Ping pinger = new System.Net.NetworkInformation.Ping();
                     // The connection is only tried when the device answers a ping within 120 ms;
                     // on any other reply the click does nothing.
                     System.Net.NetworkInformation.PingReply reply = pinger.Send(tcpModbus.ModbusIPAddress, 120);

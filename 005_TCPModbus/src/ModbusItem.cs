@@ -108,8 +108,8 @@ namespace TCPModbus
                 }
                 else if (ModSwap == enumModSwap.Byte)
                 {
-                    // For 4 bytes this swaps bytes within each word: a,b,c,d become b,a,d,c.
-                    int index = Index + data.Length - 1 - LengthMult - i;
+                    // Swaps bytes within each word: a,b,c,d become b,a,d,c, and a,b becomes b,a.
+                    int index = Index + data.Length - 3 - i;
                     if (index < Index)
                         index += data.Length;
 
@@ -117,8 +117,8 @@ namespace TCPModbus
                 }
                 else if (ModSwap == enumModSwap.Word)
                 {
-                    // For 4 bytes this swaps the two words: a,b,c,d become c,d,a,b.
-                    int index = Index + LengthMult + i;
+                    // Swaps the two words: a,b,c,d become c,d,a,b; a one-word a,b stays a,b.
+                    int index = Index + 2 + i;
                     if (index >= Index + data.Length)
                         index -= data.Length;
                     data[i] = result[index];

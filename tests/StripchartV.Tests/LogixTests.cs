@@ -55,6 +55,22 @@ public class LogixTests
     }
 
     [Fact]
+    public void WritingABoolArrayBitKeepsTheOtherBitsOfItsWord()
+    {
+        Driver("127.0.0.14");
+        var bit = new ReadItem("Flags[65]", enumFormat.BoolArray);
+        bit.Subscribe("127.0.0.14", "1,0", PlcType.ControlLogix);
+        bit.Write(1);
+        var word = new ReadItem("Flags[2]", enumFormat.Dint);
+        word.Subscribe("127.0.0.14", "1,0", PlcType.ControlLogix);
+        word.ReadSync();
+        Assert.Equal(64 + 2, word.Value);
+        bit.Write(0);
+        word.ReadSync();
+        Assert.Equal(64, word.Value);
+    }
+
+    [Fact]
     public void CheckItemsSubscribesNewTagsAndDropsOldOnes()
     {
         Logix logix = Driver("127.0.0.12");

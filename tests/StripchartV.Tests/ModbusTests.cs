@@ -42,12 +42,15 @@ public class ModbusTests
                 // No swap keeps a,b,c,d; Byte swaps within each word: b,a,d,c.
                 Item(modbus, enumModbusType.HoldingRegister, 3, enumModFormat.Int32, enumModSwap.None),
                 Item(modbus, enumModbusType.HoldingRegister, 3, enumModFormat.Int32, enumModSwap.Byte),
+                // One register: Byte swaps its two bytes (as ByteWord does), Word leaves them (as None).
+                Item(modbus, enumModbusType.HoldingRegister, 3, enumModFormat.Decimal, enumModSwap.Byte),
+                Item(modbus, enumModbusType.HoldingRegister, 3, enumModFormat.Decimal, enumModSwap.Word),
                 Item(modbus, enumModbusType.InputRegister, 5),
                 Item(modbus, enumModbusType.Coil, 7),
                 Item(modbus, enumModbusType.DiscreteInput, 2),
             };
             Assert.True(modbus.Read());
-            Assert.Equal(new double[] { 12.5, 0x02010403, 0x04030201, 0x03040102, -1234, 1, 1 }, System.Array.ConvertAll(items, t => t.Data));
+            Assert.Equal(new double[] { 12.5, 0x02010403, 0x04030201, 0x03040102, 0x0102, 0x0201, -1234, 1, 1 }, System.Array.ConvertAll(items, t => t.Data));
             Assert.DoesNotContain(items, t => t.Faulted);
         }
     }

@@ -11,8 +11,8 @@ public class S7Tests
     {
         S7Device plc = S7Device.At("127.0.0.21");
         plc.Write("M0.1", true);
-        plc.Write("DB1.DBW0", (ushort)1234);
-        plc.Write("DB1.DBD4", 70000u);
+        plc.Write("DB1.DBW0", (ushort)0xFB2E);
+        plc.Write("DB1.DBD4", 0xFFFEEE90u);
         plc.Write("MD2", 2.5f);
         plc.Write("DB1.DBD8", 2500u);
         var s7 = new S7Driver { IPAddress = "127.0.0.21" };
@@ -28,8 +28,13 @@ public class S7Tests
         s7.Subscribe("DB9.DBW0", enumFormat.Int);
         s7.Start();
         s7.ReadAsync();
-        Assert.Equal(new Dictionary<string, double> { ["M0.1"] = 1, ["DB1.DBW0"] = 1234, ["DB1.DBD4"] = 70000, ["MD2"] = 2.5, ["DB1.DBD8"] = 2.5 }, values);
+        Assert.Equal(new Dictionary<string, double> { ["M0.1"] = 1, ["DB1.DBW0"] = -1234, ["DB1.DBD4"] = -70000, ["MD2"] = 2.5, ["DB1.DBD8"] = 2.5 }, values);
         Assert.Equal(new[] { "DB9.DBW0 Read Error" }, errors);
+
+        // A failed read does not stop the item: once the PLC holds the address it is read.
+        plc.Write("DB9.DBW0", (ushort)5);
+        s7.ReadAsync();
+        Assert.Equal(5, values["DB9.DBW0"]);
     }
 
     [Fact]

@@ -134,7 +134,8 @@ namespace PLCReadLib.Controls {
             var L = e.Result as List<ResultItem>;
             if (L != null) {
                 dgData.ItemsSource = L;
-                Result = "Success";
+                // A cancelled or failed run keeps its own message.
+                if (Result == "Starting") Result = "Success";
             }
         }
 

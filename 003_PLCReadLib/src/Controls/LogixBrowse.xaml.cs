@@ -139,6 +139,8 @@ namespace PLCReadLib.Controls
                     this.tbPing.Foreground = new SolidColorBrush(Colors.Green);
                     this.BrowseTop();
                 }
+                else
+                    this.tbPing.Foreground = new SolidColorBrush(Colors.Red);
             }
             catch (Exception ex)
             {

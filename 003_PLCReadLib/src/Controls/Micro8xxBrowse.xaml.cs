@@ -125,6 +125,8 @@ namespace PLCReadLib.Controls
                     this.tbPing.Foreground = new SolidColorBrush(Colors.Green);
                     this.Browse();
                 }
+                else
+                    this.tbPing.Foreground = new SolidColorBrush(Colors.Red);
             }
             catch (Exception ex)
             {
@@ -141,7 +143,7 @@ namespace PLCReadLib.Controls
 
                 // Reading "@tags" returns the controller's tag list in one blocking read on the UI
                 // thread.
-                var Tags = new libplctag.Tag <TagInfoPlcMapper, TagInfo[]>
+                using var Tags = new libplctag.Tag <TagInfoPlcMapper, TagInfo[]>
                 {
                     Name = "@tags",
                     Gateway = this.Micro8xx.IPAddress,

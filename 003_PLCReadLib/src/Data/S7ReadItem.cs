@@ -54,10 +54,10 @@ namespace PLCReadLib.Data {
                         if (X.ToString() == "1" || X.ToString() == "True") Value = 1;
                         else Value = 0;
                     } else if (Format == enumFormat.Int) {
-                        // The cast is unsigned, so a word of 0xFFFF reads as 65535, not -1.
-                        Value = (ushort)await Plc.ReadAsync(Tag);
+                        // The word is signed, so 0xFFFF reads as -1.
+                        Value = (short)(ushort)await Plc.ReadAsync(Tag);
                     } else if (Format == enumFormat.Dint) {
-                        Value = (uint)await Plc.ReadAsync(Tag);
+                        Value = (int)(uint)await Plc.ReadAsync(Tag);
                     } else if (Format == enumFormat.Real) {
                         // The raw 32-bit word is reinterpreted as a float, not converted
                         // numerically.
@@ -70,6 +70,8 @@ namespace PLCReadLib.Data {
                     ReadReady = true;
                 }
             } catch (Exception ex) {
+                // Re-armed so that one failed read does not stop later reads.
+                ReadReady = true;
                 ErrorEvent?.Invoke(Tag, "Read Error", ex.Message);
             }
         }

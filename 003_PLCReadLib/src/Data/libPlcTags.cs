@@ -66,14 +66,14 @@ namespace PLCReadLib.Data {
         /// </summary>
         public void Subscribe(string IPAddress, string Path, PlcType plcType) {
             if (Format == enumFormat.Int) {
-                // The one-hour Timeout applies to Initialize and to each later read and write.
+                // The 10 s Timeout applies to Initialize and to each later read and write.
                 IntTag = new Tag<IntPlcMapper, short>() {
                     Name = Tag,
                     Gateway = IPAddress,
                     Path = Path,
                     PlcType = plcType,
                     Protocol = Protocol.ab_eip,
-                    Timeout = TimeSpan.FromHours(1)
+                    Timeout = TimeSpan.FromSeconds(10)
                 };
                 IntTag.Initialize();
             } else if (Format == enumFormat.Dint) {
@@ -83,7 +83,7 @@ namespace PLCReadLib.Data {
                     Path = Path,
                     PlcType = plcType,
                     Protocol = Protocol.ab_eip,
-                    Timeout = TimeSpan.FromHours(1)
+                    Timeout = TimeSpan.FromSeconds(10)
                 };
                 DintTag.Initialize();
             } else if (Format == enumFormat.Real) {
@@ -93,7 +93,7 @@ namespace PLCReadLib.Data {
                     Path = Path,
                     PlcType = plcType,
                     Protocol = Protocol.ab_eip,
-                    Timeout = TimeSpan.FromHours(1)
+                    Timeout = TimeSpan.FromSeconds(10)
                 };
                 RealTag.Initialize();
             } else if (Format == enumFormat.Bool) {
@@ -103,7 +103,7 @@ namespace PLCReadLib.Data {
                     Path = Path,
                     PlcType = plcType,
                     Protocol = Protocol.ab_eip,
-                    Timeout = TimeSpan.FromHours(1)
+                    Timeout = TimeSpan.FromSeconds(10)
                 };
                 BoolTag.Initialize();
             } else if (Format == enumFormat.BoolArray) {
@@ -119,7 +119,7 @@ namespace PLCReadLib.Data {
                     Path = Path,
                     PlcType = plcType,
                     Protocol = Protocol.ab_eip,
-                    Timeout = TimeSpan.FromHours(1)
+                    Timeout = TimeSpan.FromSeconds(10)
                 };
                 DintTag.Initialize();
             }
@@ -140,7 +140,11 @@ namespace PLCReadLib.Data {
                         BoolTag.Value = (SByte)Value;
                         await BoolTag.WriteAsync();
                     } else if (Format == enumFormat.BoolArray) {
-                        DintTag.Value = (int)Value;
+                        // Sets or clears bit BitIndex of the word read at WordIndex, keeping its
+                        // other bits.
+                        await DintTag.ReadAsync();
+                        if (Value != 0) DintTag.Value |= 1 << BitIndex;
+                        else DintTag.Value &= ~(1 << BitIndex);
                         await DintTag.WriteAsync();
                     } else if (Format == enumFormat.Int) {
                         IntTag.Value = (Int16)Value;

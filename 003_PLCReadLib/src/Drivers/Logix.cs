@@ -434,7 +434,7 @@ namespace PLCReadLib.Drivers
 
             try
             {
-                var ping = new System.Net.NetworkInformation.Ping();
+                using var ping = new System.Net.NetworkInformation.Ping();
                 // Waits 120 ms. Any exception counts as unreachable.
                 var result = ping.Send(this.IPAddress, 120);
                 return result.Status == System.Net.NetworkInformation.IPStatus.Success;

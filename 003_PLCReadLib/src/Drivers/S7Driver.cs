@@ -138,13 +138,14 @@ namespace PLCReadLib.Drivers
             }
         }
         /// <summary>
-        /// Each call builds a new Plc. If Open throws, the loop is skipped and the items keep the
-        /// Plc they held before.
+        /// Each call closes the old Plc and builds a new one. If Open throws, the loop is skipped
+        /// and the items keep the Plc they held before, closed.
         /// </summary>
         public void Start()
         {
             try
             {
+                Plc?.Close();
                 Plc = new Plc(CpuType, IPAddress, Rack, Slot);
                 Plc.Open();
                 foreach (S7ReadItem item in Tags)

@@ -107,7 +107,14 @@ namespace StripchartV.Controls
         }
         private void btnOpenFolder_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start(Folder);
+            try
+            {
+                Process.Start(Folder);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Open Folder Error");
+            }
         }
         /// <summary>
         /// Close is cancelled and the window hidden, so the file list and Folder persist between

@@ -85,7 +85,7 @@ namespace StripchartV.Controls
                 while (target != null)
                 {
                     target = LogicalTreeHelper.GetParent(target);
-                    if (target.GetType() == typeof(DataGridCell))
+                    if (target is DataGridCell)
                     {
                         ctrl = target as DataGridCell;
                         break;
@@ -142,7 +142,10 @@ namespace StripchartV.Controls
 
                 }
             }
-            catch { }  // item not dropped
+            catch (Exception ex)  // item not dropped
+            {
+                MessageBox.Show(ex.Message, "Drop Error");
+            }
         }
 
         /// <summary>
@@ -402,9 +405,9 @@ namespace StripchartV.Controls
                 // are reselected.
                 var RowCount = SelectedItems.Count;
                 var items = ItemsSource as ObservableCollection<StripPen>;
-                // 999 is a start value for the search. It is replaced by the smallest index among
-                // the selected pens.
-                var index = 999;
+                // The search starts at the end of the list, where the new-item row stands. It is
+                // replaced by the smallest index among the selected pens.
+                var index = items.Count;
                 foreach (var item in SelectedItems)
                     if (item is StripPen && items.IndexOf((StripPen)item) < index)
                         index = items.IndexOf((StripPen)item);
@@ -464,12 +467,12 @@ namespace StripchartV.Controls
                 return;
             }
             var pen = SelectedItems[0] as StripPen;
-            // Uses the later of the first and last selected rows. Selecting rows 3 to 5 gives min
-            // = 4, and three new pens are inserted at 5, 6 and 7, ahead of the old row 5.
+            // Uses the earlier of the first and last selected rows. Selecting rows 3 to 5 gives min
+            // = 2, and three new pens are inserted at 3, 4 and 5, ahead of the old row 3.
             var min = clsSetup.Setup.Pens.IndexOf(pen) - 1;
             pen = SelectedItems[SelectedItems.Count - 1] as StripPen;
             var max = clsSetup.Setup.Pens.IndexOf(pen) - 1;
-            if (max > min)
+            if (max < min)
                 min = max;
             for (var j = min; j < min + SelectedItems.Count; j++)
             {

@@ -880,8 +880,9 @@ namespace StripchartV.Data
 
 			// Label 
 			Encoding.UTF8.GetBytes(Label).CopyTo(bvals, 0);
-			// Tag
-			Encoding.UTF8.GetBytes(Tag).CopyTo(bvals, 120);
+			// Tag: at most the 100 bytes before DataType
+			byte[] tag = Encoding.UTF8.GetBytes(Tag);
+			Array.Copy(tag, 0, bvals, 120, Math.Min(tag.Length, 100));
 			BitConverter.GetBytes((int)DataType).CopyTo(bvals, 220);
 			BitConverter.GetBytes((int)ModFormat).CopyTo(bvals, 224);
 			Encoding.UTF8.GetBytes(IPAddress).CopyTo(bvals, 228);
@@ -894,12 +895,12 @@ namespace StripchartV.Data
 			BitConverter.GetBytes(Active).CopyTo(bvals, 320); //1 byte
 			BitConverter.GetBytes(RedValue).CopyTo(bvals, 321); //8 bytes
 			
-			// Scale values are written as text with N2 format, so precision past two decimals is
-			// lost and group separators can appear in large values.
-			Encoding.UTF8.GetBytes(DataHi.ToString("N2")).CopyTo(bvals, 330);
-			Encoding.UTF8.GetBytes(DataLo.ToString("N2")).CopyTo(bvals, 370);
-			Encoding.UTF8.GetBytes(EUHi.ToString("N2")).CopyTo(bvals, 410);
-			Encoding.UTF8.GetBytes(EULo.ToString("N2")).CopyTo(bvals, 450);
+			// Scale values are written as text with ten significant digits, so a small span keeps
+			// its limits apart.
+			Encoding.UTF8.GetBytes(DataHi.ToString("G10")).CopyTo(bvals, 330);
+			Encoding.UTF8.GetBytes(DataLo.ToString("G10")).CopyTo(bvals, 370);
+			Encoding.UTF8.GetBytes(EUHi.ToString("G10")).CopyTo(bvals, 410);
+			Encoding.UTF8.GetBytes(EULo.ToString("G10")).CopyTo(bvals, 450);
 			Encoding.UTF8.GetBytes(Max.ToString("N3")).CopyTo(bvals, 490);
 			Encoding.UTF8.GetBytes(Min.ToString("N3")).CopyTo(bvals, 530);
 			Encoding.UTF8.GetBytes(Trigger.ToString()).CopyTo(bvals, 571);
@@ -1030,7 +1031,8 @@ namespace StripchartV.Data
 			byte[] arr = new byte[700 + 16 * PointLineSeries.PointCount + 540 - 480];
 
 			Encoding.UTF8.GetBytes(Label).CopyTo(arr, 0);
-			Encoding.UTF8.GetBytes(Tag).CopyTo(arr, 120);
+			byte[] tag = Encoding.UTF8.GetBytes(Tag);
+			Array.Copy(tag, 0, arr, 120, Math.Min(tag.Length, 100));
 			BitConverter.GetBytes((int)DataType).CopyTo(arr, 220);
 			BitConverter.GetBytes((int)ModFormat).CopyTo(arr, 224);
 			Encoding.UTF8.GetBytes(IPAddress).CopyTo(arr, 228);
@@ -1103,6 +1105,12 @@ namespace StripchartV.Data
 				val = (((((PointLineSeries.Points[i].Y - EULo) / (EUHi - EULo)) * (DataHi - DataLo)) + DataLo) - Dlo) / (Dhi - Dlo);
 				val = (val * (Ehi - Elo)) + Elo;
 				PointLineSeries.Points[i].Y = val;
+			}
+			for (int i = 0; i < ZoomPointLineSeries.PointCount; i++)
+			{
+				val = (((((ZoomPointLineSeries.Points[i].Y - EULo) / (EUHi - EULo)) * (DataHi - DataLo)) + DataLo) - Dlo) / (Dhi - Dlo);
+				val = (val * (Ehi - Elo)) + Elo;
+				ZoomPointLineSeries.Points[i].Y = val;
 			}
 
 			PointLineSeries.OwnerView.OwnerChart.EndUpdate();
