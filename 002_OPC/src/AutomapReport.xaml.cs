@@ -211,8 +211,6 @@ namespace OPC
             string Tfirst = tag.Split('.')[Math.Min(level, tag.Split('.').Length - 1)];
             string Tlast = tag.Split('.').Last();
 
-            int tflen = tag.Length;
-
             foreach (TVItem t in tvi.Items)
             {
                 if (bwMap.CancellationPending)
@@ -224,8 +222,6 @@ namespace OPC
 
                 if (t.isItem)
                 {
-                    tflen = Tlast.Length;
-
                     string TI = t.PLCTag.Split('.').Last();
 
                     if (TI == Tlast)
@@ -239,8 +235,6 @@ namespace OPC
                 }
                 else
                 {
-                    tflen = Tfirst.Length;
-
                     if (t.PLCTag == Tfirst)
                     {
                         score = 0;
@@ -263,7 +257,7 @@ namespace OPC
 
             }
             // The acceptance threshold is the length of the segment the best child was compared with.
-            tflen = Best.isItem ? Tlast.Length : Tfirst.Length;
+            int tflen = Best.isItem ? Tlast.Length : Tfirst.Length;
             if (!Best.isItem)
             {
                 if (score < tflen / 2)
