@@ -194,18 +194,18 @@ namespace LightPlot
         if (!isBusy && isPanning)
         {
           isBusy = true;
-          Point pt = e.GetPosition((IInputElement)Chart);
+          Point pt = e.GetPosition(Chart);
           Chart.BeginUpdate();
           // The pixel drag is converted to axis units and measured from the drag start. For
           // example, a width of 500, a span of 100 and a 50-pixel drag give a shift of 10. The
           // clamps keep the range inside the revert range.
-          double xDiff = (((pt.X - LastPt.X) / ((FrameworkElement)Chart).ActualWidth) * (XAxis.Maximum - XAxis.Minimum));
+          double xDiff = (((pt.X - LastPt.X) / Chart.ActualWidth) * (XAxis.Maximum - XAxis.Minimum));
           if (LastX1 - xDiff < XAxis.RangeRevertMinimum) xDiff = LastX1 - XAxis.RangeRevertMinimum;
           if (LastX2 - xDiff > XAxis.RangeRevertMaximum) xDiff = LastX2 - XAxis.RangeRevertMaximum;
           XAxis.SetRange(LastX1 - xDiff, LastX2 - xDiff);
           // Screen Y grows downward, so the difference is reversed to move the range with the
           // pointer.
-          double yDiff = (((LastPt.Y - pt.Y) / ((FrameworkElement)Chart).ActualHeight) * (YAxis.Maximum - YAxis.Minimum));
+          double yDiff = (((LastPt.Y - pt.Y) / Chart.ActualHeight) * (YAxis.Maximum - YAxis.Minimum));
           if (LastY1 - yDiff < YAxis.RangeRevertMinimum) yDiff = LastY1 - YAxis.RangeRevertMinimum;
           if (LastY2 - yDiff > YAxis.RangeRevertMaximum) yDiff = LastY2 - YAxis.RangeRevertMaximum;
           YAxis.SetRange(LastY1 - yDiff, LastY2 - yDiff);
@@ -219,7 +219,7 @@ namespace LightPlot
         {
           isBusy = true;
 
-          Point pt = e.GetPosition((IInputElement)Chart);
+          Point pt = e.GetPosition(Chart);
           FreeformPointLineSeries ffline = Chart.ViewXY?.FreeformPointLineSeries.FirstOrDefault(w => w.IsHighlighted());
 
           if (ffline == null)
@@ -252,7 +252,7 @@ namespace LightPlot
             string seriesName = ffline.Title.Text;
             vbValue.Init(seriesName, ffline.LineStyle.Color, x, NumFormatConverter.NumFormat(dpY));
 
-            pt = e.GetPosition((IInputElement)Chart);
+            pt = e.GetPosition(Chart);
             vbValue.Margin = new Thickness(Math.Max(0, pt.X - vbValue.ActualWidth), Math.Max(0, pt.Y - vbValue.ActualHeight), 0, 0);
 
             isBusy = false;
@@ -306,7 +306,7 @@ namespace LightPlot
       e.Handled = true;
       Point pt = e.GetPosition(Chart);
       // Wheel events outside the chart's width are swallowed without zooming.
-      if (isBusy || pt.X < 0 || pt.X > ((FrameworkElement)Chart).ActualWidth) return;
+      if (isBusy || pt.X < 0 || pt.X > Chart.ActualWidth) return;
       double ratio = 1.2;
       if (e.Delta > 0) ratio = 1.2;
       else if (e.Delta < 0) ratio = 1 / ratio;
