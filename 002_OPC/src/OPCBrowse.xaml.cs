@@ -38,7 +38,7 @@ namespace OPC
             this.KeyDown += OPCBrowse_KeyDown;
             this.tvBrowse.tvMain.SelectedItemChanged += TvBrowse_SelectedItemChanged;
             this.tvBrowse.ItemDoubleClicked += TvBrowse_ItemDoubleClicked;
-            this.tvBrowse.ItemDrag += TvBrowse_MouseMove;
+            this.tvBrowse.ItemDrag += TvBrowse_ItemDrag;
         }
 
         private void OPCRead_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -222,7 +222,7 @@ namespace OPC
         /// Builds one comma-joined string from all selected nodes. Tags A and B give
         /// "OPC,,A,,x,OPC,,B,,x".
         /// </summary>
-        private void TvBrowse_MouseMove(object sender, EventArgs e)
+        private void TvBrowse_ItemDrag(object sender, EventArgs e)
         { 
             var tvi = this.tvBrowse.AllItems.Where(t => t.isSelected);
             if (tvi.Count() < 1)
