@@ -229,7 +229,6 @@ namespace OPC
             {
                 return;
             }
-            var firstitem = tvi.First();
             string Taglist = "";
             foreach (WPFTools.Controls.TVItem selitem in tvi)
             {
