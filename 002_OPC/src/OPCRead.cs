@@ -344,16 +344,10 @@ namespace OPC
                 // The previous group stops its callbacks, whose handles would index the new RefTags.
                 opcRefGroup?.Dispose();
 
-                int res = 0;
                 opcRefGroup = new RefreshGroup(Srv, DataChangedHandler);
 
                 // OPC DA update rates are in milliseconds, so this requests 50 ms updates.
                 opcRefGroup.UpdateRate = 50;
-
-                if (res != 0)
-                {
-                    return false;
-                }
 
                 if (!AddRefItems(ActiveTags))
                 {
