@@ -208,7 +208,7 @@ namespace OPC
             TVItem Best = tvi;
 
             // Below the tag's last segment, branches are compared with that last segment.
-            string Tfirst = tag.Split('.')[Math.Min(level, tag.Split('.').Length - 1)];
+            string Tlevel = tag.Split('.')[Math.Min(level, tag.Split('.').Length - 1)];
             string Tlast = tag.Split('.').Last();
 
             foreach (TVItem t in tvi.Items)
@@ -235,13 +235,13 @@ namespace OPC
                 }
                 else
                 {
-                    if (t.PLCTag == Tfirst)
+                    if (t.PLCTag == Tlevel)
                     {
                         score = 0;
                         Best = t;
                         break;
                     }
-                    sc = CheckMatch(t.PLCTag, Tfirst);
+                    sc = CheckMatch(t.PLCTag, Tlevel);
                 }
 
                 if (sc < score)
@@ -257,7 +257,7 @@ namespace OPC
 
             }
             // The acceptance threshold is the length of the segment the best child was compared with.
-            int tflen = Best.isItem ? Tlast.Length : Tfirst.Length;
+            int tflen = Best.isItem ? Tlast.Length : Tlevel.Length;
             if (!Best.isItem)
             {
                 if (score < tflen / 2)
