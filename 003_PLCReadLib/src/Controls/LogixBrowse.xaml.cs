@@ -263,7 +263,7 @@ namespace PLCReadLib.Controls
         {
             TVItem item = sender as TVItem;
             if (item != null && item.isItem == true)
-                this.ItemDoubleClick?.Invoke("Logix,," + item.PLCTag + "," + this.Logix.IPAddress + "," + ((ushort)item.DataType).ToString());
+                this.ItemDoubleClick?.Invoke("Logix,," + item.PLCTag + "," + this.Logix.IPAddress + "," + item.DataType.ToString());
         }
 
         private void TvBrowse_ItemDrag(object sender, EventArgs e)
@@ -278,12 +278,12 @@ namespace PLCReadLib.Controls
                     // Each record has five fields and records are joined by commas. A dragged
                     // folder adds only its direct child items, not deeper levels. The final comma
                     // is trimmed before the drop.
-                    s += "Logix,," + item.PLCTag + "," + this.Logix.IPAddress + "," + ((ushort)item.DataType).ToString() + ",";
+                    s += "Logix,," + item.PLCTag + "," + this.Logix.IPAddress + "," + item.DataType.ToString() + ",";
                 }
                 else
                 {
                     foreach (TVItem subitem in item.Items.Where(t => t.isItem))
-                        s += "Logix,," + subitem.PLCTag + "," + this.Logix.IPAddress + "," + ((ushort)subitem.DataType).ToString() + ",";
+                        s += "Logix,," + subitem.PLCTag + "," + this.Logix.IPAddress + "," + subitem.DataType.ToString() + ",";
                 }
             }
             DragDrop.DoDragDrop(this.tvBrowse, s.TrimEnd(','), DragDropEffects.All);

@@ -168,7 +168,7 @@ namespace PLCReadLib.Controls
                     // "Arr" gives Arr[0], Arr[1] and Arr[2].
                     if (tagInfo.Dimensions.Length != 0)
                     {
-                        for (int index = 0; index < (long)tagInfo.Dimensions[0]; index++)
+                        for (int index = 0; index < tagInfo.Dimensions[0]; index++)
                         {
                             TVItem subItem = new TVItem(tagInfo.Name + "[" + index.ToString() + "]");
                             // The element code is the array code with bit 0x2000 cleared, e.g.
@@ -217,7 +217,7 @@ namespace PLCReadLib.Controls
         {
             TVItem item = sender as TVItem;
             if (item != null && item.isItem == true)
-                this.ItemDoubleClick?.Invoke("Micro8xx,," + item.PLCTag + "," + this.Micro8xx.IPAddress + "," + ((ushort)item.DataType).ToString());
+                this.ItemDoubleClick?.Invoke("Micro8xx,," + item.PLCTag + "," + this.Micro8xx.IPAddress + "," + item.DataType.ToString());
         }
 
         private void TvBrowse_ItemDrag(object sender, EventArgs e)
@@ -231,12 +231,12 @@ namespace PLCReadLib.Controls
                 {
                     // Same five-field records, joined by commas. A dragged folder adds only its
                     // direct child items.
-                    s += "Micro8xx,," + item.PLCTag + "," + this.Micro8xx.IPAddress + "," + ((ushort)item.DataType).ToString() + ",";
+                    s += "Micro8xx,," + item.PLCTag + "," + this.Micro8xx.IPAddress + "," + item.DataType.ToString() + ",";
                 }
                 else
                 {
                     foreach (TVItem subitem in item.Items.Where(t => t.isItem))
-                        s += "Micro8xx,," + subitem.PLCTag + "," + this.Micro8xx.IPAddress + "," + ((ushort)subitem.DataType).ToString() + ",";
+                        s += "Micro8xx,," + subitem.PLCTag + "," + this.Micro8xx.IPAddress + "," + subitem.DataType.ToString() + ",";
                 }
             }
             DragDrop.DoDragDrop(this.tvBrowse, s.TrimEnd(','), DragDropEffects.All);

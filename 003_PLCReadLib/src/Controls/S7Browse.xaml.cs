@@ -183,7 +183,7 @@ namespace PLCReadLib.Controls
             // The record is "S7,<name>,<address>,<ip>,<type>". The name is the Label text before
             // its first ':'.
             if (item != null && item.isItem == true)
-                this.ItemDoubleClick?.Invoke("S7," + item.Label.Split(new char[] { ':' })[0] + "," + item.PLCTag + "," + this.S7.IPAddress + "," + ((ushort)item.DataType).ToString());
+                this.ItemDoubleClick?.Invoke("S7," + item.Label.Split(new char[] { ':' })[0] + "," + item.PLCTag + "," + this.S7.IPAddress + "," + item.DataType.ToString());
         }
 
         private void TvBrowse_ItemDrag(object sender, EventArgs e)
@@ -197,12 +197,12 @@ namespace PLCReadLib.Controls
                 {
                     // Same five-field records as a double-click, joined by commas. A dragged
                     // folder adds only its direct child items.
-                    s += "S7," + item.Label.Split(new char[] { ':' })[0] + "," + item.PLCTag + "," + this.S7.IPAddress + "," + ((ushort)item.DataType).ToString() + ",";
+                    s += "S7," + item.Label.Split(new char[] { ':' })[0] + "," + item.PLCTag + "," + this.S7.IPAddress + "," + item.DataType.ToString() + ",";
                 }
                 else
                 {
                     foreach (TVItem subitem in item.Items.Where(t => t.isItem))
-                        s += "S7," + subitem.Label.Split(new char[] { ':' })[0] + "," + subitem.PLCTag + "," + this.S7.IPAddress + "," + ((ushort)subitem.DataType).ToString() + ",";
+                        s += "S7," + subitem.Label.Split(new char[] { ':' })[0] + "," + subitem.PLCTag + "," + this.S7.IPAddress + "," + subitem.DataType.ToString() + ",";
                 }
             }
             DragDrop.DoDragDrop(this.tvBrowse, s.TrimEnd(','), DragDropEffects.All);

@@ -224,7 +224,7 @@ namespace PLCReadLib.Drivers
         /// </summary>
         private void MapUDT(TVItem item)
         {
-            int udt = GetUdtId((int)item.DataType);
+            int udt = GetUdtId(item.DataType);
             using (var udtTag = new Tag<UdtInfoPlcMapper, UdtInfo>()
             {
                 Gateway = IPAddress,
