@@ -144,14 +144,12 @@ namespace PLCReadLib
 
         private void btnBrowseMicro8xx_Click(object sender, RoutedEventArgs e)
         {
-            Micro8xxBrowse Test = Micro8xxBrowse.micro8xxBrowse;
-            Test.Show();
+            Micro8xxBrowse.micro8xxBrowse.Show();
         }
 
         private void btnBrowseLogix_Click(object sender, RoutedEventArgs e)
         {            
-            LogixBrowse Test = LogixBrowse.logixBrowse;
-            Test.Show();
+            LogixBrowse.logixBrowse.Show();
         }
 
         private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
