@@ -21,7 +21,7 @@ namespace PLCReadLib.Controls
     /// </summary>
     public partial class LogixBrowse : Window
     {
-        public delegate void ItemDoubleClickHandler(string OPCItem);
+        public delegate void ItemDoubleClickHandler(string TagItem);
         public event ItemDoubleClickHandler ItemDoubleClick;
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace PLCReadLib.Controls
     /// </summary>
     public partial class S7Browse : Window
     {
-        public delegate void ItemDoubleClickHandler(string OPCItem);
+        public delegate void ItemDoubleClickHandler(string TagItem);
         public event ItemDoubleClickHandler ItemDoubleClick;
 
         /// <summary>
