@@ -289,7 +289,7 @@ namespace PLCReadLib.Controls
             DragDrop.DoDragDrop(this.tvBrowse, s.TrimEnd(','), DragDropEffects.All);
         }
 
-        #region VALREVEX Methodoss
+        #region VALREVEX Methods
 
         /// <summary>
         /// Cancelling the close and hiding the window keeps the singleton alive for the next time

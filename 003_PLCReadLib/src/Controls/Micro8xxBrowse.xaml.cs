@@ -242,7 +242,7 @@ namespace PLCReadLib.Controls
             DragDrop.DoDragDrop(this.tvBrowse, s.TrimEnd(','), DragDropEffects.All);
         }
 
-        #region VALREVEX Methodoss
+        #region VALREVEX Methods
 
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {

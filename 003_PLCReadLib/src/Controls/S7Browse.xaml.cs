@@ -209,7 +209,7 @@ namespace PLCReadLib.Controls
         }
 
 
-        #region VALREVEX Methodoss
+        #region VALREVEX Methods
 
         /// <summary>
         /// Closing is cancelled and the window hidden so the singleton can be shown again.
