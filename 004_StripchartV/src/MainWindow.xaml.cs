@@ -2905,9 +2905,9 @@ namespace StripchartV
 					TCPModbus.ModbusBrowse.modbusBrowse.tcpModbus.Disconnect();
 				}
 			}
-			catch(Exception ping)
+			catch(Exception ex)
             {
-				MessageBox.Show(ping.Message, "Ping Fail");
+				MessageBox.Show(ex.Message, "Ping Fail");
             }
 
 		}

@@ -585,12 +585,12 @@ namespace StripchartV.Controls
                 if (cell.Column.IsReadOnly)
                     continue; // don't search in readonly columns
 
-                var pLORSANOR = cell.Item as StripPen;
-                if (pLORSANOR != null && Find(cell))
+                var pen = cell.Item as StripPen;
+                if (pen != null && Find(cell))
                 {
                     LastCellIndex = j; Found = true;
                     CurrentCell = cell;
-                    ScrollIntoView(pLORSANOR);
+                    ScrollIntoView(pen);
                     // Opening the found cell for editing lets the user see or change the hit
                     // before the next Find or Replace.
                     BeginEdit();
