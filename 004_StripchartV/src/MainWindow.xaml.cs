@@ -377,7 +377,7 @@ namespace StripchartV
 			PlotTabItem plotTab = new PlotTabItem();
 			clsSetup.Setup.Plots.Add(plotTab);
 
-			// Collapse all pens on grid view
+			// Expand all pens on grid view
 			dgPenSetup.ExpAllString = "-";
 
 			isUseTrigger = false;
@@ -570,7 +570,7 @@ namespace StripchartV
 				}
 
 				// When any pen has a group name longer than one character, the grid starts with
-				// all groups expanded.
+				// all groups collapsed.
 				if(clsSetup.Setup.Pens.Count(t=>t.Group.Length > 1) > 0)
 				{
 					dgPenSetup.ExpAllString = "+";

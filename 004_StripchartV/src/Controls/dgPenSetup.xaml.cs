@@ -320,7 +320,7 @@ namespace StripchartV.Controls
             e.Handled = true;
         }
 
-        public void Cut()                                                              // called from main menu "EditredODS_Clicked"
+        public void Cut()                                                              // called from main menu Edit, Cut (MainWindow.Cut_Executed)
         {
             if (SelectedItems.Count > 0) Cut_Executed(this, null); // will call Cut_Executed
         }
@@ -356,7 +356,7 @@ namespace StripchartV.Controls
             e.CanExecute = (SelectedItems.Count > 0) || (SelectedCells.Count > 0);
             e.Handled = true;
         }
-        public void Copy()                      // called from main menu "EditredODS_Clicked"
+        public void Copy()                      // called from main menu Edit, Copy (MainWindow.Copy_Executed)
         {
             Copy_Executed(this, null);         // will call Copy_Executed
         }
@@ -370,7 +370,7 @@ namespace StripchartV.Controls
             e.CanExecute = Clipboard.ContainsText() | (Clipboard.ContainsData("StripPen"));
             e.Handled = true;
         }
-        public void Paste()                      // called from main menu "EditredODS_Clicked"
+        public void Paste()                      // called from main menu Edit, Paste (MainWindow.Paste_Executed)
         {
             Paste_Executed(this, null);
         }
