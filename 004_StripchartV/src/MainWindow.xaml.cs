@@ -757,8 +757,6 @@ namespace StripchartV
 		}
 		void SaveAs_Executed(object sender, RoutedEventArgs e)
 		{
-			FileStream fileStream = null;
-
 			try
 			{
 				// Create the dialog
@@ -786,10 +784,6 @@ namespace StripchartV
 			catch (Exception err)
 			{
 				MessageBox.Show(err.Message, "Save As Error");
-			}
-			if (fileStream != null)
-			{
-				fileStream.Close();
 			}
 
 			Mouse.OverrideCursor = null;
@@ -970,7 +964,7 @@ namespace StripchartV
 					clsSetup.Setup.CSVExportFileName = dlg.FileName;
 					// The export runs on the first plot's table worker. The progress dialog stays
 					// modal until the completed handler closes it.
-					PlotTabItem plotTabItem = clsSetup.Setup.Plots[0] as PlotTabItem;
+					PlotTabItem plotTabItem = clsSetup.Setup.Plots[0];
 					if (plotTabItem != null)
 					{
 						plotTabItem.bwTable.ProgressChanged += BwTable_ProgressChanged;
