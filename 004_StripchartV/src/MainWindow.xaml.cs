@@ -377,7 +377,7 @@ namespace StripchartV
 			PlotTabItem plotTab = new PlotTabItem();
 			clsSetup.Setup.Plots.Add(plotTab);
 
-			// Collapse all pens on grid view
+			// Expand all pens on grid view
 			dgPenSetup.ExpAllString = "-";
 
 			isUseTrigger = false;
@@ -570,7 +570,7 @@ namespace StripchartV
 				}
 
 				// When any pen has a group name longer than one character, the grid starts with
-				// all groups expanded.
+				// all groups collapsed.
 				if(clsSetup.Setup.Pens.Count(t=>t.Group.Length > 1) > 0)
 				{
 					dgPenSetup.ExpAllString = "+";
@@ -757,8 +757,6 @@ namespace StripchartV
 		}
 		void SaveAs_Executed(object sender, RoutedEventArgs e)
 		{
-			FileStream fileStream = null;
-
 			try
 			{
 				// Create the dialog
@@ -786,10 +784,6 @@ namespace StripchartV
 			catch (Exception err)
 			{
 				MessageBox.Show(err.Message, "Save As Error");
-			}
-			if (fileStream != null)
-			{
-				fileStream.Close();
 			}
 
 			Mouse.OverrideCursor = null;
@@ -970,7 +964,7 @@ namespace StripchartV
 					clsSetup.Setup.CSVExportFileName = dlg.FileName;
 					// The export runs on the first plot's table worker. The progress dialog stays
 					// modal until the completed handler closes it.
-					PlotTabItem plotTabItem = clsSetup.Setup.Plots[0] as PlotTabItem;
+					PlotTabItem plotTabItem = clsSetup.Setup.Plots[0];
 					if (plotTabItem != null)
 					{
 						plotTabItem.bwTable.ProgressChanged += BwTable_ProgressChanged;
@@ -2905,9 +2899,9 @@ namespace StripchartV
 					TCPModbus.ModbusBrowse.modbusBrowse.tcpModbus.Disconnect();
 				}
 			}
-			catch(Exception ping)
+			catch(Exception ex)
             {
-				MessageBox.Show(ping.Message, "Ping Fail");
+				MessageBox.Show(ex.Message, "Ping Fail");
             }
 
 		}

@@ -320,7 +320,7 @@ namespace StripchartV.Controls
             e.Handled = true;
         }
 
-        public void Cut()                                                              // called from main menu "EditredODS_Clicked"
+        public void Cut()                                                              // called from main menu Edit, Cut (MainWindow.Cut_Executed)
         {
             if (SelectedItems.Count > 0) Cut_Executed(this, null); // will call Cut_Executed
         }
@@ -356,7 +356,7 @@ namespace StripchartV.Controls
             e.CanExecute = (SelectedItems.Count > 0) || (SelectedCells.Count > 0);
             e.Handled = true;
         }
-        public void Copy()                      // called from main menu "EditredODS_Clicked"
+        public void Copy()                      // called from main menu Edit, Copy (MainWindow.Copy_Executed)
         {
             Copy_Executed(this, null);         // will call Copy_Executed
         }
@@ -370,7 +370,7 @@ namespace StripchartV.Controls
             e.CanExecute = Clipboard.ContainsText() | (Clipboard.ContainsData("StripPen"));
             e.Handled = true;
         }
-        public void Paste()                      // called from main menu "EditredODS_Clicked"
+        public void Paste()                      // called from main menu Edit, Paste (MainWindow.Paste_Executed)
         {
             Paste_Executed(this, null);
         }
@@ -585,12 +585,12 @@ namespace StripchartV.Controls
                 if (cell.Column.IsReadOnly)
                     continue; // don't search in readonly columns
 
-                var pLORSANOR = cell.Item as StripPen;
-                if (pLORSANOR != null && Find(cell))
+                var pen = cell.Item as StripPen;
+                if (pen != null && Find(cell))
                 {
                     LastCellIndex = j; Found = true;
                     CurrentCell = cell;
-                    ScrollIntoView(pLORSANOR);
+                    ScrollIntoView(pen);
                     // Opening the found cell for editing lets the user see or change the hit
                     // before the next Find or Replace.
                     BeginEdit();
