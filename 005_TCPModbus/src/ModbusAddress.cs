@@ -12,12 +12,4 @@ namespace TCPModbus
     /// Byte and word order options for values spanning registers.
     /// </summary>
     public enum enumModSwap { None, ByteWord, Byte, Word };
-    
-    
-
-    
-
-   
-
-    
 }
