@@ -155,12 +155,11 @@ namespace TCPModbus
 
         private void TvBrowse_ItemDrag(object sender, EventArgs e)
         {
-            // This query is deferred and is evaluated again by Count, First and the loop.
+            // This query is deferred and is evaluated again by Count and the loop.
             var sel = tvBrowse.AllItems.Where(t => t.isSelected == true);
 
             if (sel.Count() < 1) return;
 
-            TVItem currentItem = sel.First();
             string strDrag = "";
 
             foreach (var item in sel)
